@@ -1,0 +1,186 @@
+/*
+ * Rebuilds the CMS folder tree as folders in CMP. Folder listings are cached per parent id, with
+ * the root stored under the empty key. EnsureFoldersStructure walks a content item's ancestors
+ * from the top down and calls EnsureFolder for each level. The id each call returns becomes the
+ * parent of the next level. EnsureFolder either reuses a folder with the same name or deletes it
+ * and creates a new one.
+ */
+using Optimizely.Cmp.Client;
+using EPiServer;
+using EPiServer.Core;
+using EPiServer.ServiceLocation;
+using System.Net;
+using System.Net.Http;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Dorvatix.CmpMigration.CmpIntegration;
+
+public class FolderManager
+{
+    private Optimizely.Cmp.Client.ICmpClient cy;
+    private IContentLoader cz;
+    /// <summary>
+    /// Key is the parent folder id, or "" for the root listing.
+    /// </summary>
+    private readonly Dictionary<string, IEnumerable<CmpFolderDto>> _cachedFolders;
+
+	public FolderManager(Optimizely.Cmp.Client.ICmpClient cmpClient, IContentLoader contentLoader)
+	{
+		cy = cmpClient;
+		cz = contentLoader;
+        _cachedFolders = new Dictionary<string, IEnumerable<CmpFolderDto>>();
+    }
+	public void ClearCache()
+    {
+        _cachedFolders.Clear();
+    }
+
+	public async Task<bool> CheckFolderExistsInRoot(string folderName)
+	{
+		if (string.IsNullOrWhiteSpace(folderName?.Trim()))
+		{
+			return false;
+		}
+
+		// Both sides are lowercased, so the check is case-insensitive, and only root-level folders
+		// are searched.
+		folderName = folderName.ToLower();
+
+		return (await GetFolders(null)).ToList().Any(x => x.Name?.ToLower() == folderName);
+	}
+
+	public async Task<IEnumerable<CmpFolderDto>> GetFolders(
+		string parentFolderId = null)
+	{
+        // A null, empty or whitespace parent all map to the "" cache key, so they share one root
+        // listing.
+        if (string.IsNullOrWhiteSpace(parentFolderId))
+        {
+            if (_cachedFolders.ContainsKey(""))
+            {
+                return _cachedFolders[""];
+            }
+        }
+        else
+        {
+            if (_cachedFolders.ContainsKey(parentFolderId))
+            {
+                return _cachedFolders[parentFolderId];
+            }
+        }
+
+        string extraFilters = "";
+		if (!string.IsNullOrWhiteSpace(parentFolderId))
+		{
+			extraFilters = $"&parent_folder_id={parentFolderId}";
+        }
+
+        // One request with offset 0 and page size 100. The parent filter is added only for a
+        // non-root parent.
+        FoldersResponse result = await cy.SendAsync<FoldersResponse>($"folders?offset=0&page_size=100{extraFilters}", HttpMethod.Get);
+
+        if (string.IsNullOrWhiteSpace(parentFolderId))
+        {
+            parentFolderId = "";
+        }
+
+		_cachedFolders[parentFolderId] = result.Data;
+
+		return result.Data;
+	}
+
+	public async Task<string> EnsureFolder(
+		string folderName,
+		bool useExistingFolder,
+		string parentFolderId = null)
+	{
+		var allFoldersInRootOrParentFolder = await GetFolders(parentFolderId);
+
+		// This match is case-sensitive, unlike CheckFolderExistsInRoot.
+		CmpFolderDto existingFolderWithSameName = allFoldersInRootOrParentFolder.FirstOrDefault(x => x.Name == folderName);
+		if (existingFolderWithSameName != null)
+		{
+			if (useExistingFolder)
+			{
+				return existingFolderWithSameName.Id;
+			}
+
+			// Not using existing folder, delete the existing folder
+
+			try
+			{
+				await cy.SendAsync<object>($"folder/{existingFolderWithSameName.Id}", HttpMethod.Delete);
+			}
+			catch (HttpRequestException ex)
+			{
+				// A 403 on delete is tolerated and a new folder with the same name is still
+				// created. Any other HTTP failure propagates.
+				if (ex.StatusCode != HttpStatusCode.Forbidden)
+				{
+					throw;
+				}
+			}
+		}
+
+		object addFolderPostDto;
+		if (string.IsNullOrWhiteSpace(parentFolderId))
+		{
+			addFolderPostDto = new { name = folderName };
+		}
+		else
+		{
+			addFolderPostDto = new { name = folderName, parent_folder_id = parentFolderId };
+		}
+
+		CmpFolderDto addedFolder = await cy.SendAsync<CmpFolderDto>($"folders", HttpMethod.Post, addFolderPostDto);
+
+		// The parent's cached listing is dropped so the next GetFolders call for it fetches the
+		// new folder.
+		if (!string.IsNullOrWhiteSpace(parentFolderId)
+			&& _cachedFolders.ContainsKey(parentFolderId))
+		{
+			_cachedFolders.Remove(parentFolderId);
+		}
+
+		return addedFolder.Id;
+	}
+
+	public async Task<string> EnsureFoldersStructure(IContent parentContent, string cmpRootFolderId, ContentFolder cmsRootFolder)
+	{
+		// Ancestors are reversed to put them in root-first order, so each folder is created under
+		// the one before it.
+		var contentPathById = cz.GetAncestors(parentContent.ContentLink).ToList();
+		contentPathById.Reverse();
+
+		string parentFolderId = cmpRootFolderId;
+
+		if (cmsRootFolder != null)
+		{
+			// Remove all ancestors up until starting point, since starting point is already crated in CMP
+			var startingPoint = contentPathById.FirstOrDefault(x => x.ContentLink == cmsRootFolder.ContentLink);
+			// If the starting point is not among the ancestors, IndexOf gives -1 and Skip(0) keeps
+			// the whole path. For example, for [Root, GlobalBlockFolder, A, B], A is created under
+			// cmpRootFolderId, B under A, and B's id is returned.
+			var indexOfStartingPoint = contentPathById.IndexOf(startingPoint);
+			contentPathById = contentPathById.Skip(indexOfStartingPoint + 1).ToList();
+		}
+
+		foreach (IContent content in contentPathById)
+		{
+			// The CMS root and the global block folder have no CMP folder and are passed over.
+			if (content.ContentLink == ContentReference.RootPage
+				|| content.ContentLink == ContentReference.GlobalBlockFolder)
+			{
+				continue;
+			}
+
+			parentFolderId = await EnsureFolder(
+				content.Name,
+				useExistingFolder: true,
+				parentFolderId: parentFolderId);
+		}
+
+		return parentFolderId;
+	}
+}

@@ -1,0 +1,23 @@
+/*
+ * Holds a running count of migrated items and the name of the last one updated. ClearStatistics
+ * resets both at the start of a run.
+ */
+using EPiServer.ServiceLocation;
+
+namespace Dorvatix.CmpMigration.CmpIntegration;
+
+/// <summary>
+/// Transient registration means every resolve gets a new instance with its own counters.
+/// </summary>
+[ServiceConfiguration(typeof(MigrationProgress), Lifecycle = ServiceInstanceScope.Transient)]
+public class MigrationProgress
+{
+	public int NumberOfMigratedContents { get; set; }
+	public string LastUpdatedContentName { get; set; }
+
+	public void ClearStatistics()
+	{
+		NumberOfMigratedContents = 0;
+		LastUpdatedContentName = string.Empty;
+	}
+}
