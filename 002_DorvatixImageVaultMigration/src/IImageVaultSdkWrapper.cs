@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using ImageVault.Common.Data;
 using ImageVault.EPiServer;
 using EPiServer.Core;
-using ImageVault.EPiServer.Resolvers;
 using ImageVault.Common.Data.Effects;
 using System;
 

@@ -1,5 +1,6 @@
 /*
- * Holds a settable flag for rendering through ImageVault, which defaults to false.
+ * Holds a settable flag for rendering through ImageVault, taken from
+ * ImageVaultMigrationOptions.UseImageVaultToRenderImages (false unless configured).
  */
 using System.ComponentModel.DataAnnotations;
 using Microsoft.Extensions.Options;
@@ -7,5 +8,9 @@ using Microsoft.Extensions.Options;
 namespace Dorvatix.ImageVaultMigration;
 
 public class OptionsBasedImageVaultMigrationRenderingStrategy : IImageVaultMigrationRenderingStrategy {
-    public bool UseImageVaultToRenderImages { get; set; } = false;
+    public OptionsBasedImageVaultMigrationRenderingStrategy(IOptions<ImageVaultMigrationOptions> options) {
+        UseImageVaultToRenderImages = options.Value.UseImageVaultToRenderImages;
+    }
+
+    public bool UseImageVaultToRenderImages { get; set; }
 }

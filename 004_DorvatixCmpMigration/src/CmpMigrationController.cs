@@ -18,7 +18,6 @@ using EPiServer;
 using EPiServer.Cms.WelcomeIntegration.Core;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
-using EPiServer.Filters;
 using EPiServer.Security;
 using EPiServer.Shell;
 using EPiServer.ServiceLocation;
@@ -110,7 +109,7 @@ namespace Dorvatix.CmpMigration
         /// </summary>
         public async Task<IActionResult> CheckAuthentication()
         {
-            var licenseResult = await Validator.Validate(_optionsAccessor.Value.LicenseKey, "CmpMigrationOptions.LicenseKey");
+            var licenseResult = await Validator.ValidateAsync(_optionsAccessor.Value.LicenseKey, true, false);
 
             if (!licenseResult.Result)
             {
@@ -332,7 +331,7 @@ namespace Dorvatix.CmpMigration
         /// <summary>
         /// The message is fixed; per-asset outcomes appear only in Log.
         /// </summary>
-        private JsonResult GetSuccessDto(IEnumerable<MigrationResult.AssetMigrationResult> assetMigrationResults)
+        private JsonResult GetSuccessDto(IEnumerable<Common.MigrationResult.AssetMigrationResult> assetMigrationResults)
         {
             return new JsonResult(new MigrationResultDto
             {
@@ -366,7 +365,7 @@ namespace Dorvatix.CmpMigration
     {
         public bool IsSuccess { get; set; }
         public string Message { get; set; }
-        public IEnumerable<MigrationResult.AssetMigrationResult> Log { get; set; }
+        public IEnumerable<Common.MigrationResult.AssetMigrationResult> Log { get; set; }
     }
 
     /// <summary>

@@ -1,7 +1,6 @@
 /*
  * Adds a Url string to the ImageVault media type.
  */
-using ImageVault.EPiServer.Resolvers;
 
 namespace Dorvatix.ImageVaultMigration.Controllers
 {

@@ -23,7 +23,6 @@ using EPiServer.Security;
 using EPiServer.Shell.Services.Rest;
 using EPiServer.ServiceLocation;
 using Dorvatix.Common;
-using ImageVault.EPiServer.Common.Interfaces;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Options;

@@ -198,7 +198,7 @@ namespace Dorvatix.ImageVaultMigration.PropertyUpdate
                 if (settings.MigrateFromCMSNode != null)
                 {
                     logger.LogInformation($"{migrationResult.JobId} - On-demand migrating media id={originalValue.Id} for inline block in {parentContent.ContentLink} property {parentPropertyDefinition.Name}");
-                    imageVaultMediaItemMigrator.MigrateItem(settings.TargetType, originalValue.Id, settings.FolderId, mappings, settings.MatchAssetsByName, settings.DryRun, overwriteMappings: true, vaults);
+                    imageVaultMediaItemMigrator.MigrateItem(settings.TargetType, originalValue.Id, settings.FolderId, mappings, settings.MatchAssetsByName, settings.DryRun, hasMappedProperty: true, vaults);
                 }
                 else
                 {

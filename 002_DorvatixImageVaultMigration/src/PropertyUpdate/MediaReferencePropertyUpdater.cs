@@ -101,9 +101,9 @@ namespace Dorvatix.ImageVaultMigration.PropertyUpdate
                     if (settings.MigrateFromCMSNode != null)
                     {
                         logger.LogInformation($"{migrationResult.JobId} - On-demand migrating media id={originalValue.Id} for content {contentLink} property {propertyDefinition.Name}");
-                        // overwriteMappings receives hasMigrationAttribute, which is always true
+                        // hasMappedProperty receives hasMigrationAttribute, which is always true
                         // at this point because properties without a target were skipped above.
-                        imageVaultMediaItemMigrator.MigrateItem(settings.TargetType, originalValue.Id, settings.FolderId, mappings, settings.MatchAssetsByName, settings.DryRun, overwriteMappings: hasMigrationAttribute, vaults);
+                        imageVaultMediaItemMigrator.MigrateItem(settings.TargetType, originalValue.Id, settings.FolderId, mappings, settings.MatchAssetsByName, settings.DryRun, hasMappedProperty: hasMigrationAttribute, vaults);
                     }
                     else
                     {

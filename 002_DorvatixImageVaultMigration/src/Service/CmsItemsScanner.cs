@@ -9,7 +9,6 @@ using System.Linq;
 using EPiServer;
 using EPiServer.Cms.Shell.UI.Internal;
 using EPiServer.Core;
-using EPiServer.Logging.Compatibility;
 
 namespace Dorvatix.ImageVaultMigration.Service;
 

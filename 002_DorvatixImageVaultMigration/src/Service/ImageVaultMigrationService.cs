@@ -231,7 +231,7 @@ namespace Dorvatix.ImageVaultMigration.Service
                             _migrationResult.Mappings,
                             settings.MatchAssetsByName,
                             settings.DryRun,
-                            sourceIsVault: true,
+                            hasMappedProperty: true,
                             vaults);
                     }
                 }
@@ -437,10 +437,10 @@ namespace Dorvatix.ImageVaultMigration.Service
                     usages.AddRange(result.Usages);
                     // The test covers all usages pooled so far, so once any updater reports a
                     // migrated property, update stays true. Example: updater A reports
-                    // PropertyMigrated and updater B reports nothing; update is set after A and a
+                    // Success and updater B reports nothing; update is set after A and a
                     // save follows.
                     if (result.ForceUpdate || usages.Any(x => x.PropertyMigrationStatus is
-                            PropertyMigrationStatus.ManuallyMigrated or PropertyMigrationStatus.PropertyMigrated))
+                            PropertyMigrationStatus.Success or PropertyMigrationStatus.ManuallyMigrated or PropertyMigrationStatus.PropertyMigrated))
                     {
                         update = true;
                     }

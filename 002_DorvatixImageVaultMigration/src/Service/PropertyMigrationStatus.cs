@@ -24,6 +24,13 @@ namespace Dorvatix.ImageVaultMigration.Service
         /// </summary>
         Skipped,
         ValidationException,
-        Exception
+        Exception,
+        Failed,
+        PartiallyFailed,
+        ManuallyMigrated,
+        PropertyMigrated,
+        PropertyMigratedValidationError,
+        PropertyMigratedError,
+        Unknown
     }
 }

@@ -62,7 +62,7 @@ public class CmpMigration
 	}
 
 	/// <summary>
-	/// Product identifier sent with the licence key to Validator.ValidateName in InitialCheck.
+	/// Product identifier sent with the licence key to Validator.ValidateNameAsync in InitialCheck.
 	/// </summary>
 	public const string ProductName = "cmp-dam-migration";
 
@@ -203,7 +203,7 @@ public class CmpMigration
 	/// The order matters. The usage check runs first, so unused media return early before any quota
 	/// call or upload. The folder is ensured before the name lookup because matching is limited to
 	/// that folder. The CMS reference must exist before referencing content can be rewritten. An
-	/// exception inside the try block yields a Failed result and keeps the CMS item, but items
+	/// exception inside the try block yields an Exception result and keeps the CMS item, but items
 	/// already published before the failure stay repointed.
 	/// </summary>
 	public async Task<AssetMigrationResult> MoveAssetToCmp(IContent contentToImport, bool moveNotUsedAssets, bool removeAssetAfterMove,
@@ -212,10 +212,10 @@ public class CmpMigration
 	{
 		var startTime = DateTime.Now;
 
-		// Non-media content gets a NotSupported result and nothing is uploaded.
+		// Non-media content gets an UnsupportedType result and nothing is uploaded.
 		if (contentToImport is not IContentMedia contentImage)
 		{
-			return CreateAssetMigrationResult(AssetMigrationResultType.NotSupported, $"Content type for {contentToImport.ContentLink} is not supported", contentToImport, startTime);
+			return CreateAssetMigrationResult(AssetMigrationResultType.UnsupportedType, $"Content type for {contentToImport.ContentLink} is not supported", contentToImport, startTime);
 		}
 
 		var contentLink = contentToImport.ContentLink.ToReferenceWithoutVersion();
@@ -224,14 +224,14 @@ public class CmpMigration
 		// An item with no references is migrated only when moveNotUsedAssets is set.
 		if (!referencesToContent.Any() && !moveNotUsedAssets)
 		{
-			return CreateAssetMigrationResult(AssetMigrationResultType.NotUsedAsset, "Do not move unused asset", contentImage, startTime);
+			return CreateAssetMigrationResult(AssetMigrationResultType.AssetNotUsed, "Do not move unused asset", contentImage, startTime);
 		}
 
 		// This call sits outside the try block, so an exception from it reaches the caller instead
-		// of becoming a Failed result.
-		await Validator.UpdateQuota(_options.Value.LicenseKey);
+		// of becoming an Exception result.
+		await Validator.UpdateQuotaAsync(_options.Value.LicenseKey, false);
 
-		var assetMigrationResultType = AssetMigrationResultType.Ok;
+		var assetMigrationResultType = AssetMigrationResultType.Migrated;
 		var numberOfUpdatedReferences = 0;
 		var referenceInCmp = ContentReference.EmptyReference;
 
@@ -246,13 +246,13 @@ public class CmpMigration
 
 			CmpAssetPostResultDto? asset = null;
 			// A match reuses the existing CMP asset: nothing is uploaded, no fields are imported,
-			// and the result type becomes Matched.
+			// and the result type becomes AlreadyMigrated.
 			if (matchAssetsByName)
 			{
 				asset = await _cmpUploader.TryFindAssetByName(contentImage.Name, parentFolderId);
 				if (asset is not null)
 				{
-					assetMigrationResultType = AssetMigrationResultType.Matched;
+					assetMigrationResultType = AssetMigrationResultType.AlreadyMigrated;
 				}
 			}
 
@@ -295,11 +295,11 @@ public class CmpMigration
 		}
 		catch (Exception e)
 		{
-			return CreateAssetMigrationResult(AssetMigrationResultType.Failed, e.Message, contentImage, startTime);
+			return CreateAssetMigrationResult(AssetMigrationResultType.Exception, e.Message, contentImage, startTime);
 		}
 
 		// Produces messages such as 'Asset logo.png migrated. Updated 2 references'.
-		var migrateMessage = assetMigrationResultType == AssetMigrationResultType.Matched
+		var migrateMessage = assetMigrationResultType == AssetMigrationResultType.AlreadyMigrated
 								 ? "Asset " + contentImage.Name + " was already migrated."
 								 : "Asset " + contentImage.Name + " migrated.";
 		migrateMessage += $" Updated {numberOfUpdatedReferences} references";
@@ -337,7 +337,7 @@ public class CmpMigration
 	/// <summary>
 	/// The CMP type string goes through ConvertToAssetType, which throws on unknown types, and the
 	/// title and type are serialised as JSON metadata for the resolver. The asset's content URL
-	/// must be absolute. A null from the resolver throws, which MoveAssetToCmp turns into a Failed
+	/// must be absolute. A null from the resolver throws, which MoveAssetToCmp turns into an Exception
 	/// result.
 	/// </summary>
 	private ContentReference CreateContentInCms(CmpAssetPostResultDto asset)
@@ -455,13 +455,13 @@ public class CmpMigration
 	}
 
 	/// <summary>
-	/// Passes the configured licence key and ProductName to Validator.ValidateName and returns its
+	/// Passes the configured licence key and ProductName to Validator.ValidateNameAsync and returns its
 	/// answer.
 	/// </summary>
 	[MethodImpl(MethodImplOptions.AggressiveInlining)]
 	private async Task<bool> InitialCheck()
 	{
-		var res = await Validator.ValidateName(_options.Value.LicenseKey, ProductName);
+		var res = await Validator.ValidateNameAsync(_options.Value.LicenseKey, ProductName, false);
 
 		return res;
 	}
