@@ -569,11 +569,10 @@ namespace EPiServer.Web
         {
             if (!element.TryGetProperty("Properties", out var properties))
                 return;
-            var definitions = ContentTypeRegistry.For(content.GetType()).PropertyDefinitions;
             foreach (var value in properties.EnumerateObject())
             {
-                var definition = definitions.FirstOrDefault(x => x.Name == value.Name) ?? throw new MissingConfigurationException($"{content.GetType().Name} has no property {value.Name}");
-                content.Property[value.Name].Value = ReadValue(value.Value, content.Property[value.Name].PropertyValueType);
+                var modelProperty = content.Property[value.Name] == null ? null : content.GetType().GetProperty(value.Name);
+                content.Property[value.Name].Value = ReadValue(value.Value, modelProperty?.PropertyType ?? throw new MissingConfigurationException($"{content.GetType().Name} has no property {value.Name}"));
             }
         }
 
