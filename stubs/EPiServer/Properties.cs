@@ -70,6 +70,11 @@ namespace EPiServer.Core
         };
 
         /// <summary>
+        /// The value as text, as templates and field exports read a property.
+        /// </summary>
+        public override string ToString() => Value?.ToString() ?? string.Empty;
+
+        /// <summary>
         /// A copy whose value can change without touching this one.
         /// </summary>
         public virtual PropertyData Copy()
