@@ -43,7 +43,7 @@ public class CmsTests : IClassFixture<ExampleSite>
     }
 
     [Fact]
-    public void Target_tree_lists_folders_or_all_content_without_media_and_waste_basket_and_marks_the_start_page()
+    public async Task Target_tree_lists_folders_or_all_content_without_media_and_waste_basket_and_marks_the_start_page()
     {
         var service = _site.Get<MigrationServiceCms>();
 
@@ -57,6 +57,11 @@ public class CmsTests : IClassFixture<ExampleSite>
         Assert.Equal(TreeNodeType.Page, all[1].Children.Single().TreeNodeType);
         Assert.Equal(new[] { "Media", "Migrated from ImageVault", "Shared blocks" }, all[0].Children.Select(x => x.Label).Order());
         Assert.Single(all[0].Children[0].Children);
+
+        var target = "/EPiServer/Dorvatix.ImageVaultMigration/Target/";
+        Assert.Equal(TreeNodeType.StartPage.ToString(), JsonDocument.Parse(await _site.Client.GetStringAsync(target + "GetTreeNodes?targetType=CMS&noFiltering=true")).RootElement[1].GetProperty("treeNodeType").GetString());
+        Assert.Equal(MigrationServiceCms.GetRequiredMetadataFields(), JsonSerializer.Deserialize<string[]>(await _site.Client.GetStringAsync(target + "GetRequiredMetadataFields?targetType=CMS")));
+        (await _site.Client.GetAsync(target + "EnsureMetadataFields?targetType=CMS")).EnsureSuccessStatusCode();
     }
 
     [Fact]

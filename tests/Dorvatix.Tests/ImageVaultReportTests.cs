@@ -27,6 +27,14 @@ public class ImageVaultReportTests
         Assert.Equal("00000000", ((IEnumerable<Effect>)null).GetFileNameWithEffectsHash("photo.jpg"));
     }
 
+    [Fact]
+    public void Components_tags_point_at_the_module_client_resources()
+    {
+        var tags = ImageVaultsComponentsExtensions.RegisterImageVaultMigrationComponents(null).ToString();
+        Assert.Contains("<script src=\"/EPiServer/Dorvatix.ImageVaultMigration/ClientResources/dist/vault-picker-web-component.js\" type=\"module\"></script>", tags);
+        Assert.Contains("<link href=\"/EPiServer/Dorvatix.ImageVaultMigration/ClientResources/dist/qbank-folder-picker-web-component.css\" rel=\"stylesheet\"></link>", tags);
+    }
+
     private static ImageVaultMigrationResult Item(string name, ImageVaultMigrationResultType type, params PropertyMigrationStatus[] usages) => new()
     {
         FileName = name,

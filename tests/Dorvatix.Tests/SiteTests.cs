@@ -64,6 +64,19 @@ public class SiteTests : IClassFixture<ExampleSite>
     }
 
     [Fact]
+    public async Task Browser_endpoints_answer_authentication_vaults_counts_and_thumbnails()
+    {
+        Assert.True((await GetJson(ImageVault + "ImageVaultBrowser/CheckAuthentication")).GetBoolean());
+        Assert.Equal(new[] { "Nature", "Products" }, (await GetJson(ImageVault + "ImageVaultBrowser/GetVaults")).EnumerateArray().Select(x => x.GetProperty("name").GetString()));
+        Assert.Equal(3, (await GetJson(ImageVault + "ImageVaultBrowser/GetVaultStatistics?vaultId=2")).GetInt32());
+        var previews = (await GetJson(ImageVault + "ImageVaultBrowser/GetVaultMediaItems?vaultId=2")).EnumerateArray().ToList();
+        Assert.Equal(new[] { "chair.png", "lamp.png" }, previews.Select(x => x.GetProperty("name").GetString()));
+        using var browser = new HttpClient();
+        var thumbnail = await browser.GetAsync(previews[0].GetProperty("url").GetString());
+        Assert.Equal("image/png", thumbnail.Content.Headers.ContentType?.MediaType);
+    }
+
+    [Fact]
     public async Task Vault_migration_creates_media_records_mappings_sets_target_properties_and_reports()
     {
         var result = await Migrate(new { TargetType = "CMS", VaultId = 1, FolderId = "40", MatchAssetsByName = true, SkipAlreadyMappedProperties = true, Recursive = true, IncludeDependencies = true, DryRun = false });
@@ -88,6 +101,8 @@ public class SiteTests : IClassFixture<ExampleSite>
         var page = JsonDocument.Parse(await (await _site.Client.PostAsync(ImageVault + "ImageVaultMigration/UploadMigrationReport", upload)).Content.ReadAsStringAsync()).RootElement;
         Assert.Equal(3, page.GetProperty("totalItems").GetInt32());
         Assert.Equal(result.MigratedItems.Sum(x => x.AssetUsages.Count), page.GetProperty("totalUsages").GetInt32());
+        var live = await GetJson(ImageVault + "ImageVaultMigration/GetPaginatedMigrationResults?types=Migrated,NoSuchType&search=LAKE");
+        Assert.Equal("lake.png", live.GetProperty("items").EnumerateArray().Single().GetProperty("fileName").GetString());
     }
 
     [Fact]
@@ -121,14 +136,16 @@ public class SiteTests : IClassFixture<ExampleSite>
 }
 
 /// <summary>
-/// The site for an editor outside the CMP screen's roles, rendering images through ImageVault.
+/// The site for an editor outside the CMP screen's roles, rendering images through ImageVault,
+/// with the verbose mode's pauses, which leave time to cancel a job.
 /// </summary>
 public class EditorSite : ExampleSite
 {
     protected override IDictionary<string, string> Settings => new Dictionary<string, string>
     {
         ["SignIn:Roles"] = "WebEditors",
-        ["Dorvatix:Migration:ImageVault:UseImageVaultToRenderImages"] = "true"
+        ["Dorvatix:Migration:ImageVault:UseImageVaultToRenderImages"] = "true",
+        ["Dorvatix:Migration:Options:VerboseMode"] = "true"
     };
 }
 
@@ -143,6 +160,26 @@ public class EditorSiteTests : IClassFixture<EditorSite>
     {
         Assert.Equal(HttpStatusCode.Forbidden, (await _site.Client.GetAsync("/EPiServer/Dorvatix.CmpMigration/CmpMigration/GetProgress")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await _site.Client.PostAsJsonAsync("/EPiServer/Dorvatix.CmpMigration/CmpMigration/Migrate", new { contentId = "31" })).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_running_migration_is_cancelled_by_its_job_id()
+    {
+        const string migration = "/EPiServer/Dorvatix.ImageVaultMigration/ImageVaultMigration/";
+        var result = _site.Get<MigrationResult>();
+        await _site.Client.PostAsJsonAsync(migration + "Migrate", new { TargetType = "CMS", VaultId = 1, FolderId = "40", Recursive = true, DryRun = true });
+        var jobId = JsonDocument.Parse(await _site.Client.GetStringAsync(migration + "GetMigrationJobId")).RootElement.GetGuid();
+        for (var i = 0; i < 100 && result.MigrationPhase != MigrationPhase.UpdatingProperties; i++)
+            await Task.Delay(50);
+
+        (await _site.Client.PostAsJsonAsync(migration + "CancelMigrationJob", new { id = jobId })).EnsureSuccessStatusCode();
+        for (var i = 0; i < 100 && result.IsRunning; i++)
+            await Task.Delay(100);
+
+        var status = JsonDocument.Parse(await _site.Client.GetStringAsync(migration + "GetMigrationStatus")).RootElement;
+        Assert.True(status.GetProperty("aborted").GetBoolean());
+        Assert.Equal("Completed", status.GetProperty("migrationPhase").GetString());
+        Assert.True(result.ScannedContentReferences.Count < 4);
     }
 
     [Fact]
