@@ -64,6 +64,33 @@ public class SiteTests : IClassFixture<ExampleSite>
     }
 
     [Fact]
+    public async Task Cmp_screen_opens_and_its_endpoints_refuse_the_licence_keep_mappings_and_report_usage()
+    {
+        const string cmp = "/EPiServer/Dorvatix.CmpMigration/CmpMigration/";
+        var screen = await _site.Client.GetStringAsync(cmp + "Index");
+        Assert.Contains("data-dorvatix-cmp-migration-controller-url=\"/EPiServer/Dorvatix.CmpMigration/CmpMigration\"", screen);
+        Assert.Contains("id=\"cmp-folder-selector\"", screen);
+        Assert.Contains("src=\"/EPiServer/Dorvatix.CmpMigration/ClientResources/cmp-migration.js\"", screen);
+        Assert.Equal("License validation", (await GetJson(cmp + "CheckAuthentication")).GetProperty("title").GetString());
+
+        (await _site.Client.PostAsJsonAsync(cmp + "UpdateMigrationFields", new { fields = new[] { new { cmsName = "Copyright", cmpName = "Copyright" }, new { cmsName = "AltText", cmpName = "alt_text" } } })).EnsureSuccessStatusCode();
+        Assert.Equal(new[] { "Copyright", "AltText" }, (await GetJson(cmp + "GetConfigurationFields")).EnumerateArray().Select(x => x.GetProperty("cmsName").GetString()));
+        Assert.Equal(new[] { "Copyright" }, (await GetJson(cmp + "GetNotExistingFields")).GetProperty("fields").EnumerateArray().Select(x => x.GetString()));
+
+        Assert.True((await GetJson(cmp + "ContentHasSubfolders?contentLink=30")).GetBoolean());
+        Assert.False((await GetJson(cmp + "ContentHasSubfolders?contentLink=34")).GetBoolean());
+        Assert.Empty((await GetJson(cmp + "GetFolders")).EnumerateArray());
+
+        var unused = JsonDocument.Parse(await (await _site.Client.PostAsJsonAsync(cmp + "Migrate", new { contentId = "32" })).Content.ReadAsStringAsync()).RootElement;
+        Assert.True(unused.GetProperty("isSuccess").GetBoolean());
+        Assert.Equal((int)Common.MigrationResult.AssetMigrationResultType.AssetNotUsed, unused.GetProperty("log")[0].GetProperty("assetMigrationResultType").GetInt32());
+        Assert.Equal("banner.png", (await GetJson(cmp + "GetProgress")).GetProperty("lastUpdatedContentName").GetString());
+        // A used asset and a folder need the licence, which the licence stand-in refuses.
+        Assert.Equal(HttpStatusCode.InternalServerError, (await _site.Client.PostAsJsonAsync(cmp + "Migrate", new { contentId = "31" })).StatusCode);
+        Assert.Equal(HttpStatusCode.InternalServerError, (await _site.Client.PostAsJsonAsync(cmp + "Migrate", new { contentId = "30", descendants = true })).StatusCode);
+    }
+
+    [Fact]
     public async Task Browser_endpoints_answer_authentication_vaults_counts_and_thumbnails()
     {
         Assert.True((await GetJson(ImageVault + "ImageVaultBrowser/CheckAuthentication")).GetBoolean());

@@ -5,6 +5,7 @@
  * dialog ids, the tree class and the button ids are fixed, so anything that drives the dialog must
  * use these exact names.
  */
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Dorvatix_CmpMigration_Views_Views_Shared_CmpFolderSelector), @"mvc.1.0.view", @"/Dorvatix.CmpMigration.Views/Views/Shared/CmpFolderSelector.cshtml")]
 #pragma warning disable 1591
 
 namespace AspNetCoreGeneratedDocument

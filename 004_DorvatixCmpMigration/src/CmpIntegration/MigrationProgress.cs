@@ -7,9 +7,9 @@ using EPiServer.ServiceLocation;
 namespace Dorvatix.CmpMigration.CmpIntegration;
 
 /// <summary>
-/// Transient registration means every resolve gets a new instance with its own counters.
+/// One shared instance, so GetProgress reads the counters that a running Migrate request raises.
 /// </summary>
-[ServiceConfiguration(typeof(MigrationProgress), Lifecycle = ServiceInstanceScope.Transient)]
+[ServiceConfiguration(typeof(MigrationProgress), Lifecycle = ServiceInstanceScope.Singleton)]
 public class MigrationProgress
 {
 	public int NumberOfMigratedContents { get; set; }
