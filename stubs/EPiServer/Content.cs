@@ -192,8 +192,6 @@ namespace EPiServer.Core
 
     public class ContentLock
     {
-        public ContentReference ContentLink { get; set; }
-        public string LockedBy { get; set; }
     }
 
     public interface IContentLockEvaluator

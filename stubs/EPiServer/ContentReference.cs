@@ -9,7 +9,7 @@ using System.Globalization;
 namespace EPiServer.Core
 {
     [TypeConverter(typeof(ContentReferenceConverter))]
-    public class ContentReference : IComparable<ContentReference>
+    public class ContentReference
     {
         public static readonly ContentReference EmptyReference = new(0);
         public static ContentReference RootPage { get; } = new PageReference(1);
@@ -72,7 +72,6 @@ namespace EPiServer.Core
 
         public override bool Equals(object obj) => Equals(obj as ContentReference, false);
         public override int GetHashCode() => HashCode.Combine(ID, WorkID, ProviderName);
-        public int CompareTo(ContentReference other) => ID.CompareTo(other?.ID ?? 0);
 
         public static bool operator ==(ContentReference a, ContentReference b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(ContentReference a, ContentReference b) => !(a == b);

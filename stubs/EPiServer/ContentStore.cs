@@ -142,7 +142,6 @@ namespace EPiServer.DataAbstraction
     {
         public ContentReference ContentLink { get; set; }
         public string LanguageBranch { get; set; }
-        public string Name { get; set; }
     }
 
     public interface IContentModelUsage
@@ -153,7 +152,6 @@ namespace EPiServer.DataAbstraction
     public class ScheduledJob
     {
         public Guid ID { get; set; }
-        public string Name { get; set; }
         public string TypeName { get; set; }
     }
 
@@ -476,7 +474,7 @@ namespace EPiServer.Web
             lock (_lock)
                 return _items.Values.SelectMany(x => x.Branches.Values)
                     .Where(x => x.ContentTypeID == contentType.ID)
-                    .Select(x => new ContentUsage { ContentLink = x.ContentLink, LanguageBranch = x.Language.Name, Name = x.Name })
+                    .Select(x => new ContentUsage { ContentLink = x.ContentLink, LanguageBranch = x.Language.Name })
                     .ToList();
         }
 

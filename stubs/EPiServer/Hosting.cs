@@ -220,7 +220,6 @@ namespace Microsoft.Extensions.DependencyInjection
         {
             SiteDefinition.Current = new SiteDefinition
             {
-                Name = "Site",
                 SiteUrl = Uri.TryCreate(configuration["Cms:SiteUrl"], UriKind.Absolute, out var siteUrl) ? siteUrl : null,
                 StartPage = ContentReference.TryParse(configuration["Cms:StartPage"], out var startPage) ? startPage : ContentReference.EmptyReference
             };

@@ -14,7 +14,6 @@ namespace EPiServer.Web
     {
         public static SiteDefinition Current { get; set; } = new();
 
-        public string Name { get; set; }
         public Uri SiteUrl { get; set; }
         public ContentReference StartPage { get; set; } = ContentReference.EmptyReference;
     }

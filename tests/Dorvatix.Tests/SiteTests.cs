@@ -157,7 +157,8 @@ public class SiteTests : IClassFixture<ExampleSite>
 
         Assert.Equal(new[] { 2, 3 }, result.Mappings.Keys.Order());
         Assert.All(result.MigratedItems, x => Assert.Equal(ImageVaultMigration.Service.ImageVaultMigrationResultType.DryRun, x.AssetMigrationResultType));
-        Assert.Contains(result.MigratedItems.SelectMany(x => x.AssetUsages), x => x.PropertyName == "MainBody" && x.PropertyMigrationStatus == ImageVaultMigration.Service.PropertyMigrationStatus.DryRun);
+        var mainBody = Assert.Single(result.MigratedItems, x => x.AssetUsages.Any(u => u.PropertyName == "MainBody"));
+        Assert.Equal(("sunset.png", ImageVaultMigration.Service.PropertyMigrationStatus.DryRun), (mainBody.FileName, mainBody.AssetUsages.Single().PropertyMigrationStatus));
         Assert.Equal(before, (repository.Get<StandardPage>(new ContentReference(6)).NewMainBody?.ToString(), repository.GetChildren<IContent>(new ContentReference(40)).Count()));
     }
 }

@@ -368,9 +368,9 @@ public class XHtmlPropertyUpdater : IPropertyUpdater
                 continue;
             }
 
-            // Links the mapped target id back to its migration result item by NewFileId, taking
-            // the first match.
-            ImageVaultMigrationResult migratedItem = migrationResult.MigratedItems.FirstOrDefault(x => x.NewFileId == mappedTargetItemId);
+            // Links the image back to its migration result item by its ImageVault id, as the other
+            // updaters do; a dry run maps every item to the same target id, so that id cannot.
+            ImageVaultMigrationResult migratedItem = migrationResult.MigratedItems.FirstOrDefault(x => x.OriginalFileId == mediaId);
             if (migratedItem is null)
             {
                 logger.LogInformation(
