@@ -369,7 +369,7 @@ public class XHtmlPropertyUpdater : IPropertyUpdater
             }
 
             // Links the image back to its migration result item by its ImageVault id, as the other
-            // updaters do; a dry run maps every item to the same target id, so that id cannot.
+            // updaters do; the mapped target id is no key, as a dry run maps every item to one id.
             ImageVaultMigrationResult migratedItem = migrationResult.MigratedItems.FirstOrDefault(x => x.OriginalFileId == mediaId);
             if (migratedItem is null)
             {
