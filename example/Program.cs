@@ -21,7 +21,7 @@ builder.Services.AddCmpClient(builder.Configuration);
 builder.Services.AddControllersWithViews()
     .AddApplicationPart(typeof(ImageVaultMigrationMenuProvider).Assembly)
     .AddApplicationPart(typeof(CmpMigrationMenuProvider).Assembly);
-builder.Services.AddAuthentication(SignInStandIn.Scheme).AddScheme<AuthenticationSchemeOptions, SignInStandIn>(SignInStandIn.Scheme, null);
+builder.Services.AddAuthentication(SignInStandIn.SchemeName).AddScheme<AuthenticationSchemeOptions, SignInStandIn>(SignInStandIn.SchemeName, null);
 builder.Services.AddAuthorization();
 
 var app = builder.Build();

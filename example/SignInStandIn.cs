@@ -12,7 +12,7 @@ namespace Dorvatix.Example;
 
 public class SignInStandIn : AuthenticationHandler<AuthenticationSchemeOptions>
 {
-    public const string Scheme = "SignInStandIn";
+    public const string SchemeName = "SignInStandIn";
 
     public SignInStandIn(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder) : base(options, logger, encoder)
     {
@@ -25,7 +25,7 @@ public class SignInStandIn : AuthenticationHandler<AuthenticationSchemeOptions>
         claims.AddRange((configuration["SignIn:Roles"] ?? string.Empty)
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(role => new Claim(ClaimTypes.Role, role)));
-        var principal = new ClaimsPrincipal(new ClaimsIdentity(claims, Scheme));
-        return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(principal, Scheme)));
+        var principal = new ClaimsPrincipal(new ClaimsIdentity(claims, SchemeName));
+        return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(principal, SchemeName)));
     }
 }
