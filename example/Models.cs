@@ -1,8 +1,9 @@
 /*
  * The example site's content models. Pages and blocks carry ImageVault media and rich text marked
  * [ImageVaultMigrationTo] with the CMS property each migrates into; media types name their file
- * extensions and hold the Iv* metadata the ImageVault migration copies. As on the CMS stand-in,
- * each property reads and writes the item's Property collection.
+ * extensions, and the image type holds the Iv* metadata the ImageVault migration copies onto the
+ * images it brings over. As on the CMS stand-in, each property reads and writes the item's
+ * Property collection.
  */
 using Dorvatix.ImageVaultMigration.Service;
 using EPiServer.Core;
@@ -66,15 +67,4 @@ public class ImageFile : ImageData
 public class GenericMedia : MediaData
 {
     public virtual string Copyright { get => this.GetPropertyValue<string>(nameof(Copyright)); set => this.SetPropertyValue(nameof(Copyright), value); }
-    public virtual string IvAgreement { get => this.GetPropertyValue<string>(nameof(IvAgreement)); set => this.SetPropertyValue(nameof(IvAgreement), value); }
-    public virtual string IvCategories { get => this.GetPropertyValue<string>(nameof(IvCategories)); set => this.SetPropertyValue(nameof(IvCategories), value); }
-    public virtual string IvEffectUsed { get => this.GetPropertyValue<string>(nameof(IvEffectUsed)); set => this.SetPropertyValue(nameof(IvEffectUsed), value); }
-    public virtual int IvMediaId { get => this.GetPropertyValue<int>(nameof(IvMediaId)); set => this.SetPropertyValue(nameof(IvMediaId), value); }
-    public virtual string IvMediaShare { get => this.GetPropertyValue<string>(nameof(IvMediaShare)); set => this.SetPropertyValue(nameof(IvMediaShare), value); }
-    public virtual string IvPublishingSources { get => this.GetPropertyValue<string>(nameof(IvPublishingSources)); set => this.SetPropertyValue(nameof(IvPublishingSources), value); }
-    public virtual int IvVaultId { get => this.GetPropertyValue<int>(nameof(IvVaultId)); set => this.SetPropertyValue(nameof(IvVaultId), value); }
-    public virtual string IvVaultName { get => this.GetPropertyValue<string>(nameof(IvVaultName)); set => this.SetPropertyValue(nameof(IvVaultName), value); }
-    public virtual DateTime IvDateAdded { get => this.GetPropertyValue<DateTime>(nameof(IvDateAdded)); set => this.SetPropertyValue(nameof(IvDateAdded), value); }
-    public virtual string IvAddedBy { get => this.GetPropertyValue<string>(nameof(IvAddedBy)); set => this.SetPropertyValue(nameof(IvAddedBy), value); }
-    public virtual string IvState { get => this.GetPropertyValue<string>(nameof(IvState)); set => this.SetPropertyValue(nameof(IvState), value); }
 }
