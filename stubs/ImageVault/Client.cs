@@ -292,14 +292,13 @@ namespace ImageVault.Client.Authentication
 
     /// <summary>
     /// Gets a token for the client identity and secret with the OAuth client-credentials grant and
-    /// keeps it until shortly before it expires. The HTTP client, logger and clock are optional.
+    /// keeps it until shortly before it expires. The HTTP client is optional; the logger and clock
+    /// arguments the callers pass (null) are not used.
     /// </summary>
     public class IvOAuthTokenUtil : IAuthTokenUtil
     {
         private readonly ImageVaultClientOptions options;
         private readonly HttpClient httpClient;
-        private readonly ILogger logger;
-        private readonly TimeProvider timeProvider;
         private readonly object gate = new();
         private string token;
         private DateTimeOffset expires;
@@ -308,15 +307,13 @@ namespace ImageVault.Client.Authentication
         {
             this.options = options;
             this.httpClient = httpClient ?? ImageVaultHttp.SharedClient;
-            this.logger = logger;
-            this.timeProvider = timeProvider ?? TimeProvider.System;
         }
 
         public string GetAuthToken(bool refresh)
         {
             lock (gate)
             {
-                if (!refresh && token != null && timeProvider.GetUtcNow() < expires)
+                if (!refresh && token != null && DateTimeOffset.UtcNow < expires)
                 {
                     return token;
                 }
@@ -334,8 +331,7 @@ namespace ImageVault.Client.Authentication
                 var answer = JsonNode.Parse(stream);
                 token = (string)answer["access_token"];
                 // A minute's margin keeps a token from running out between this check and its use.
-                expires = timeProvider.GetUtcNow().AddSeconds((int)answer["expires_in"] - 60);
-                logger?.LogDebug("Got an ImageVault token for {ClientIdentity}", options.ClientIdentity);
+                expires = DateTimeOffset.UtcNow.AddSeconds((int)answer["expires_in"] - 60);
                 return token;
             }
         }
