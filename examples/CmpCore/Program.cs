@@ -2,8 +2,8 @@
  * The short example for the Dorvatix.CmpMigration.Core library (003), run against the CMP server
  * stand-in (Cmp:BaseUrl) with the example site's CMS content. It registers the library as a
  * caller would, mirrors the CMS folder path of a media item (CmsMediaItem) below a CMP root folder,
- * uploads the local file given on the command line there, finds it again, then creates a text
- * field, sets it on the asset, reads it back and finds the asset by it, printing each result.
+ * uploads the local file given on the command line there, finds it again, then reuses or creates
+ * a text field, sets it on the asset, reads it back and finds the asset by it, printing each result.
  * Run from this folder: dotnet run -- <file>
  */
 using Dorvatix.CmpMigration.Core;
@@ -55,10 +55,14 @@ Console.WriteLine($"Uploaded {name}: asset {asset.Id} ({asset.type}, {asset.Mime
 Console.WriteLine($"Found by name: {string.Join(", ", uploader.TryFindAssetsByName(name, folderId).Select(x => x.Id))}");
 Console.WriteLine($"Assets in the folder: {string.Join(", ", uploader.GetAllAssetsInFolder(folderId, forceRefresh: true).Select(x => $"{x.Id} '{x.Title}'"))}");
 
-var fieldId = fieldsRepository.AddText("Source", "Where the asset came from");
-fieldsRepository.AddFieldToAsset(asset.Id, new[] { new KeyValuePair<string, object>("Source", "CmpCore example") });
+// Reuse a 'Source' field CMP already has (an earlier run made it); AddFieldToAsset sets the first of that name.
+var fieldId = fieldsRepository.GetFields().FirstOrDefault(x => x.name == "Source")?.id
+    ?? fieldsRepository.AddText("Source", "Where the asset came from");
+// One value a run, so that the search below finds this run's asset, not an earlier one in the folder.
+var source = $"CmpCore example, {DateTime.UtcNow:O}";
+fieldsRepository.AddFieldToAsset(asset.Id, new[] { new KeyValuePair<string, object>("Source", source) });
 Console.WriteLine($"Field 'Source': {fieldId}");
 foreach (var field in fieldsRepository.GetFieldsOfAsset(asset.Id).data)
     Console.WriteLine($"  asset field {field.id} '{field.name}' = {string.Join(", ", field.values ?? Array.Empty<string>())}");
-Console.WriteLine($"Found by field: {uploader.TryFindAssetByField(fieldId, new[] { "CmpCore example" }, folderId)?.Id}");
+Console.WriteLine($"Found by field: {uploader.TryFindAssetByField(fieldId, new[] { source }, folderId)?.Id}");
 return 0;
