@@ -100,9 +100,10 @@ namespace Dorvatix.Common
         }
 
         /// <summary>
-        /// Adds the used, unused and total counts of each given node and, recursively, of all its
-        /// descendants; children with used counts 2 and 1, where the first has a child with used 1,
-        /// give used 4.
+        /// Adds the used, unused and own asset counts of each given node and, recursively, of all
+        /// its descendants; children with used counts 2 and 1, where the first has a child with used
+        /// 1, give used 4. A node's own assets are its used plus unused, since its total already
+        /// holds its descendants'.
         /// </summary>
         private MigrationInfoNode CountAssetsInSubfolders(IEnumerable<MigrationInfoNode> nodes)
         {
@@ -114,7 +115,7 @@ namespace Dorvatix.Common
             {
                 numberOfUsedAssets += node.NumberOfUsedAssets;
                 numberOfUnusedAssets += node.NumberOfUnusedAssets;
-                total += node.TotalNumberOfAssets;
+                total += node.NumberOfUsedAssets + node.NumberOfUnusedAssets;
 
                 MigrationInfoNode information = CountAssetsInSubfolders(node.Children);
                 numberOfUsedAssets += information.NumberOfUsedAssets;

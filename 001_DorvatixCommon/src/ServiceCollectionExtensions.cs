@@ -1,6 +1,6 @@
 /*
  * Registers MigrationOptions with the options system, bound from the configuration section
- * Dorvatix:Migration:Options.
+ * Dorvatix:Migration:Options; a delegate, when passed, is applied after the binding.
  */
 using Microsoft.Extensions.DependencyInjection;
 
@@ -15,6 +15,9 @@ namespace Dorvatix.Common
             services
                 .AddOptions<MigrationOptions>()
                 .BindConfiguration("Dorvatix:Migration:Options");
+
+            if (cmpMigrationOptions != null)
+                services.Configure(cmpMigrationOptions);
 
             return services;
         }

@@ -1,9 +1,9 @@
 /*
- * Builds a file name that tags an image with a short hash of its applied effects. Each non-null
- * effect contributes its type's full name and its ToString text. The joined string is hashed with
- * SHA-256, and the first five hash bytes become eight Base32 characters placed before the
- * extension. The same effects in the same order always give the same name, while reordering them
- * changes it.
+ * Builds a file name that tags an image with a short hash of its applied effects; with no effects
+ * the file name is returned unchanged. Each non-null effect contributes its type's full name and
+ * its ToString text. The joined string is hashed with SHA-256, and the first five hash bytes
+ * become eight Base32 characters placed before the extension. The same effects in the same order
+ * always give the same name, while reordering them changes it.
  */
 using ImageVault.Common.Data.Effects;
 using System.Security.Cryptography;
@@ -15,15 +15,14 @@ public static class ImageVaultEffectHasher {
     private static readonly char[] Base32Alphabet = "0123456789ABCDEFGHJKMNPQRSTVWXYZ".ToCharArray();
 
     public static string GetFileNameWithEffectsHash(this IEnumerable<Effect> effects, string fileName) {
-        // With null effects, or only null ones, the fixed string is returned in place of a file
-        // name.
+        // With null effects, or only null ones, the file name is returned as it is.
         if (effects == null) {
-            return "00000000"; // No effects, return empty hash
+            return fileName;
         }
 
         var effectsList = effects.Where(e => e != null).ToList();
         if (effectsList.Count == 0) {
-            return "00000000";
+            return fileName;
         }
 
         // Create the deterministic string representation

@@ -436,9 +436,9 @@ namespace Dorvatix.ImageVaultMigration
 
         /// <summary>
         /// Builds a MediaItemQuery for one id that asks for version, download and publish details,
-        /// with the original format by default. When effects are given, a thumbnail format carrying
-        /// those effects replaces the original format, so the conversions returned describe the
-        /// converted image.
+        /// with the original format by default. When any effects are given, a thumbnail format
+        /// carrying those effects replaces the original format, so the conversions returned
+        /// describe the converted image.
         /// </summary>
         private IEnumerable<MediaItem> GetVersions(int mediaId, List<Effect> originalValueEffects = null)
         {
@@ -457,7 +457,7 @@ namespace Dorvatix.ImageVaultMigration
                 }
             };
 
-            if (originalValueEffects != null)
+            if (originalValueEffects != null && originalValueEffects.Count > 0)
             {
                 var thumbnailFormat = new ThumbnailFormat();
                 foreach (var effect in originalValueEffects) 
@@ -522,7 +522,8 @@ namespace Dorvatix.ImageVaultMigration
 
         /// <summary>
         /// Downloads the converted version described by a media reference. It calls GetVersions
-        /// with the reference's effects and takes the first conversion URL of the first item. That
+        /// with the reference's effects and takes the first conversion URL of the first item, or
+        /// throws when ImageVault returns no item or no conversion. That
         /// URL has every "/imagevault" removed and is fetched under apiv2/mediastreamservice
         /// through the retrying download.
         /// </summary>
@@ -531,7 +532,7 @@ namespace Dorvatix.ImageVaultMigration
             _logger.LogInformation($"Getting version for media reference id={originalValue.Id}");
 
             var mediaItem = GetVersions(originalValue.Id, originalValue.Effects.ToList()).FirstOrDefault();
-            var url = mediaItem.MediaConversions.FirstOrDefault().Url
+            var url = (mediaItem?.MediaConversions?.FirstOrDefault() ?? throw new InvalidOperationException($"ImageVault has no conversion of media item {originalValue.Id}")).Url
                 .Replace("/imagevault", String.Empty);
 
             // The path has no leading slash, so it resolves relative to the base address's path

@@ -94,10 +94,10 @@ namespace Dorvatix.ImageVaultMigration
         }
 
         /// <summary>
-        /// Every saved asset is published; when SkipValidation is set, ForceCurrentVersion is added
-        /// to the Publish flag.
+        /// Every saved asset is published; when the SkipValidation option is set, the SkipValidation
+        /// flag is added to Publish.
         /// </summary>
-        public SaveAction DefaultSaveAction => this._migrationOptions.Value.SkipValidation ? SaveAction.Publish | SaveAction.ForceCurrentVersion : SaveAction.Publish;
+        public SaveAction DefaultSaveAction => this._migrationOptions.Value.SkipValidation ? SaveAction.Publish | SaveAction.SkipValidation : SaveAction.Publish;
 
         /// <summary>
         /// Returns the number of bytes written to the CMS, or 0 when nothing was stored. That

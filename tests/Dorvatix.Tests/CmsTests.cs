@@ -11,7 +11,11 @@ using Dorvatix.ImageVaultMigration.Controllers;
 using Dorvatix.ImageVaultMigration.Service;
 using EPiServer;
 using EPiServer.Core;
+using EPiServer.DataAccess;
+using EPiServer.Security;
+using EPiServer.Web;
 using ImageVault.Common.Data;
+using Microsoft.Extensions.Options;
 using Xunit;
 
 namespace Dorvatix.Tests;
@@ -40,6 +44,21 @@ public class CmsTests : IClassFixture<ExampleSite>
         Assert.Equal("Content cannot be of type StandardPage. It has to be folder of asset.", loader.Load(Home).Message);
         Assert.True(loader.Load(new ContentReference(999)).IsError);
         Assert.Null(loader.Load(new ContentReference(999)).Node);
+
+        // Top > Middle (a.png) > Bottom (b.png), in a store of its own: each asset counts once.
+        var store = new ContentStore(new UrlSegmentCreator(), "en", null);
+        ContentReference Add<T>(ContentReference parent, string name) where T : IContent
+        {
+            var item = store.GetDefault<T>(parent);
+            item.Name = name;
+            return store.Save(item, SaveAction.Publish, AccessLevel.NoAccess);
+        }
+        var top = Add<ContentFolder>(ContentReference.GlobalBlockFolder, "Top");
+        var middle = Add<ContentFolder>(top, "Middle");
+        Add<ImageFile>(middle, "a.png");
+        Add<ImageFile>(Add<ContentFolder>(middle, "Bottom"), "b.png");
+        var nested = new MigrationInfoLoader(store, null).Load(top).Node;
+        Assert.Equal(("2 subfolders", 2, 2), (nested.Children.Single().Name, nested.Children.Single().TotalNumberOfAssets, nested.Children.Single().NumberOfUnusedAssets));
     }
 
     [Fact]
@@ -85,6 +104,12 @@ public class CmsTests : IClassFixture<ExampleSite>
         Assert.Equal(ImageVaultMigrationResultType.Exception, failed.AssetMigrationResultType);
         Assert.StartsWith("Could not download media from ImageVault.", failed.ErrorMessage);
         Assert.Throws<MissingConfigurationException>(() => service.SaveAsset(new ContentReference(40), "notes.unknown", new byte[] { 1 }));
+
+        var options = _site.Get<IOptions<MigrationOptions>>().Value;
+        Assert.Equal(SaveAction.Publish, service.DefaultSaveAction);
+        options.SkipValidation = true;
+        Assert.Equal(SaveAction.Publish | SaveAction.SkipValidation, service.DefaultSaveAction);
+        options.SkipValidation = false;
     }
 
     [Fact]

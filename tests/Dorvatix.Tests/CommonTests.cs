@@ -3,6 +3,9 @@
  */
 using Dorvatix.Common;
 using Dorvatix.Licensing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Xunit;
 
 namespace Dorvatix.Tests;
@@ -23,5 +26,22 @@ public class CommonTests
 
         await Assert.ThrowsAsync<LicenseException>(() => Validator.ValidateNameAsync("any-key", "cmp-dam-migration", false));
         await Assert.ThrowsAsync<LicenseException>(() => Validator.UpdateQuotaAsync("any-key", false));
+    }
+
+    [Fact]
+    public void AddCoreMigration_binds_the_settings_and_applies_a_given_delegate_over_them()
+    {
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+        {
+            ["Dorvatix:Migration:Options:VerboseMode"] = "true",
+            ["Dorvatix:Migration:Options:MigrationUserName"] = "FromSettings"
+        }).Build();
+
+        var options = new ServiceCollection()
+            .AddSingleton<IConfiguration>(configuration)
+            .AddCoreMigration(o => o.MigrationUserName = "FromCode")
+            .BuildServiceProvider().GetRequiredService<IOptions<MigrationOptions>>().Value;
+
+        Assert.Equal((true, "FromCode"), (options.VerboseMode, options.MigrationUserName));
     }
 }

@@ -23,8 +23,8 @@ public class ImageVaultReportTests
         Assert.Matches("^photo_[0-9A-Z]{8}\\.jpg$", name);
         Assert.Equal(name, new Effect[] { crop, other }.GetFileNameWithEffectsHash("photo.jpg"));
         Assert.NotEqual(name, new Effect[] { other, crop }.GetFileNameWithEffectsHash("photo.jpg"));
-        Assert.Equal("00000000", new Effect[] { null }.GetFileNameWithEffectsHash("photo.jpg"));
-        Assert.Equal("00000000", ((IEnumerable<Effect>)null).GetFileNameWithEffectsHash("photo.jpg"));
+        Assert.Equal("photo.jpg", new Effect[] { null }.GetFileNameWithEffectsHash("photo.jpg"));
+        Assert.Equal("photo.jpg", ((IEnumerable<Effect>)null).GetFileNameWithEffectsHash("photo.jpg"));
     }
 
     [Fact]

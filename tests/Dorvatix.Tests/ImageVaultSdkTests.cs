@@ -158,11 +158,17 @@ public class ImageVaultSdkTests : IClassFixture<ImageVaultBank>
     }
 
     [Fact]
-    public void A_version_with_effects_is_downloaded_from_its_conversion()
+    public void A_version_with_effects_is_downloaded_from_its_conversion_and_one_without_from_the_original()
     {
         var reference = new MediaReference { Id = 7, Effects = { new CropEffect { X = 1, Y = 2, Width = 30, Height = 40 } } };
+        var log = new List<string>();
 
-        Assert.Equal(bank.Bytes("Travel/t.png"), Wrapper().GetVersion(reference, null));
+        Assert.Equal(bank.Bytes("Travel/t.png"), Wrapper(log: log).GetVersion(reference, null));
+        Assert.Equal(bank.Bytes("Travel/t.png"), Wrapper(log: log).GetVersion(new MediaReference { Id = 7 }, null));
+        var downloads = log.Where(line => line.StartsWith("Downloading version from URL: ")).ToList();
+        Assert.Equal(2, downloads.Count);
+        Assert.Contains("/7/effects-", downloads[0]);
+        Assert.Contains("/7/original/", downloads[1]);
     }
 
     [Fact]

@@ -300,7 +300,7 @@
 
         function upload() {
             return run(reportStatus, async () => {
-                // Without a file the endpoint throws instead of answering with a message.
+                // Without a file there is nothing to send, so the endpoint is not asked.
                 if (!file.files[0]) {
                     throw new Error("Choose a report file to upload.");
                 }

@@ -214,11 +214,10 @@ namespace Dorvatix.ImageVaultMigration.Controllers
         [HttpPost]
         public IActionResult UploadMigrationReport(IFormFile file)
         {
-            // This is thrown outside the try below, so its catch handlers do not turn it into a
-            // BadRequest.
+            // A missing or empty file is refused like every other upload failure.
             if (file == null || file.Length == 0)
             {
-                throw new ArgumentException("No file uploaded or file is empty.");
+                return BadRequest("No file uploaded or file is empty.");
             }
 
             try
