@@ -148,14 +148,14 @@ public class CmpUploader
 
     /// <summary>
     /// Builds a new list with the asset appended; an id already present leaves the list unchanged,
-    /// and a folder with no entry gets a one-item list.
+    /// and a folder with no entry is fetched whole, which takes in the new asset with the rest.
     /// </summary>
     private void AddAssetToFolderCache(string folderId, CmpAssetPostResultDto asset)
     {
         if (asset == null) return;
         _folderAssetsCache.AddOrUpdate(
             folderId,
-            _ => new List<CmpAssetPostResultDto> { asset },
+            _ => FetchAllAssetsInternal(folderId),
             (_, existingList) =>
             {
                 if (existingList.Any(a => a.Id == asset.Id)) return existingList; // already cached

@@ -123,7 +123,7 @@ public class FieldsRepository
 
     /// <summary>
     /// Does nothing when both texts are blank; otherwise a null one is sent as an empty string, and
-    /// any exception from the PATCH is caught and ignored.
+    /// a failed PATCH throws with the asset id.
     /// </summary>
     public void UpdateImage(string assetId, string altText, string description)
     {
@@ -138,8 +138,10 @@ public class FieldsRepository
                 alt_text = altText ?? ""
             }).GetAwaiter().GetResult();
         }
-        catch
-        { }
+        catch (Exception ex)
+        {
+            throw new ApplicationException($"Failed updating alt text and description of image {assetId}: {ex.Message}", ex);
+        }
     }
 
     /// <summary>
@@ -167,7 +169,7 @@ public class FieldsRepository
                 return null;
             }
         }
-        if (contentMedia.Property.Contains("Copyright"))
+        if (fieldsToImport.Keys.Any(x => contentMedia.Property.Contains(x)))
         {
             var dict = new List<KeyValuePair<string, object>>();
 
@@ -181,8 +183,10 @@ public class FieldsRepository
             {
                 AddFieldToAsset(asset.Id, dict);
             }
-            catch
-            { }
+            catch (Exception ex)
+            {
+                throw new ApplicationException($"Failed importing fields to asset {asset.Id}: {ex.Message}", ex);
+            }
         }
     }
 }

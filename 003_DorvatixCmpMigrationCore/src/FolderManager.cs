@@ -75,7 +75,7 @@ public  class FolderManager
 
     public void DeleteFolder(string folderId)
     {
-        _client.SendAsync<object>($"folder/{folderId}", HttpMethod.Delete).GetAwaiter().GetResult();
+        _client.SendAsync<object>($"folders/{folderId}", HttpMethod.Delete).GetAwaiter().GetResult();
     }
 
     /// <summary>

@@ -192,7 +192,7 @@ public static class CmpServerApp
             }
         });
 
-        app.MapDelete("/folder/{id}", (string id) =>
+        app.MapDelete("/folders/{id}", (string id) =>
         {
             lock (store)
             {

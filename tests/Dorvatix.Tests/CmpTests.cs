@@ -33,6 +33,14 @@ public class TestImage : ImageData
     public virtual string Copyright { get => this.GetPropertyValue<string>(nameof(Copyright)); set => this.SetPropertyValue(nameof(Copyright), value); }
 }
 
+/// <summary>
+/// Media with no Copyright property.
+/// </summary>
+public class TestFile : MediaData
+{
+    public virtual string Source { get => this.GetPropertyValue<string>(nameof(Source)); set => this.SetPropertyValue(nameof(Source), value); }
+}
+
 public class CmpServerFixture : IAsyncLifetime
 {
     private WebApplication _server;
@@ -112,6 +120,12 @@ public class CmpTests : IClassFixture<CmpServerFixture>
         var cached = _uploader.GetAllAssetsInFolder(folder);
         Assert.Equal(103, cached.Count);
         Assert.Equal(own.Id, cached.Last().Id);
+
+        // A folder not listed yet is fetched whole when an asset is created in it.
+        var other = NewFolder();
+        var earlier = Add(elsewhere, "earlier.png", "earlier", other);
+        Add(_uploader, "new.png", "new", other);
+        Assert.Equal(earlier.Id, _uploader.TryFindAssetByName("earlier.png", other)?.Id);
     }
 
     [Fact]
@@ -194,6 +208,51 @@ public class CmpTests : IClassFixture<CmpServerFixture>
 
         NewFolder("Later", root);
         Assert.Equal(new[] { child }, (await folders.GetFolders(root)).Select(x => x.Id));
+    }
+
+    [Fact]
+    public async Task AddOn_EnsureFolder_reuses_a_new_root_folder_and_one_past_the_first_100_and_replaces_on_request()
+    {
+        var folders = new AddOnFolderManager(_cmp.Client, _cmp.Store);
+        var rootName = Guid.NewGuid().ToString("N");
+        await folders.GetFolders(null);
+        var root = await folders.EnsureFolder(rootName, true);
+        Assert.Equal(root, await folders.EnsureFolder(rootName, true));
+
+        var parent = NewFolder();
+        var last = Enumerable.Range(0, 101).Select(i => NewFolder($"f{i}", parent)).ToList().Last();
+        Assert.Equal(last, await folders.EnsureFolder("f100", true, parent));
+
+        var small = NewFolder();
+        var old = NewFolder("Media", small);
+        var replaced = await folders.EnsureFolder("Media", false, small);
+        Assert.NotEqual(old, replaced);
+        Assert.Equal(new[] { replaced }, Children(small).Select(x => x.Id));
+    }
+
+    [Fact]
+    public async Task Import_sends_mapped_fields_of_media_without_a_Copyright_property_and_a_failed_request_throws()
+    {
+        var name = "source-" + Guid.NewGuid().ToString("N");
+        _fields.AddText(name, "Where it came from");
+        var folder = NewFolder();
+        var file = new TestFile { Source = "Archive" };
+        var mapping = new Dictionary<string, string> { ["Source"] = name };
+        string Stored(string assetId) => Assert.Single(Assert.Single(_fields.GetFieldsOfAsset(assetId).data).values);
+
+        var core = Add(_uploader, "core.bin", "core", folder);
+        _fields.Import(file, core, mapping);
+        Assert.Equal("Archive", Stored(core.Id));
+
+        var addOn = Add(_uploader, "addon.bin", "addon", folder);
+        var repository = new AddOnFieldsRepository(_cmp.Client);
+        await repository.Import(file, new AddOnAsset { Id = addOn.Id }, mapping);
+        Assert.Equal("Archive", Stored(addOn.Id));
+
+        // The PUT of the fields and the PATCH of an image answer 404 for an asset CMP does not have.
+        var missing = new AddOnAsset { Id = "no-such-asset" };
+        await Assert.ThrowsAsync<ApplicationException>(() => repository.Import(file, missing, mapping));
+        await Assert.ThrowsAsync<ApplicationException>(() => repository.Import(new TestImage { AltText = "A door" }, missing, new Dictionary<string, string> { ["AltText"] = "alt_text" }));
     }
 
     [Fact]

@@ -138,10 +138,10 @@ public class CmpMigration
 
 		foreach (var mediatype in mediaTypes)
 		{
-			// Each usage entry is loaded in its own language branch; entries that cannot be loaded
-			// are skipped without a result.
+			// Each item is migrated once, from its first usage entry, whatever versions and languages
+			// it has; entries that cannot be loaded are skipped without a result.
 			var content = _contentModelUsage.ListContentOfContentType(mediatype);
-			foreach (var contentAsset in content)
+			foreach (var contentAsset in content.DistinctBy(x => x.ContentLink.ToReferenceWithoutVersion()))
 			{
 				if (_contentRepository.TryGet<IContent>(contentAsset.ContentLink, new System.Globalization.CultureInfo(contentAsset.LanguageBranch), out var contentToImport))
 				{
@@ -326,7 +326,7 @@ public class CmpMigration
 			ContentName = content?.Name ?? "[No Content]",
 			AssetMigrationResultType = assetMigrationResultType,
 			Message = message,
-			MigrationTime = (DateTime.Now - startTime).Seconds,
+			MigrationTime = (int)(DateTime.Now - startTime).TotalSeconds,
 			NewReference = referenceInCmp?.ToString()
 		};
 
@@ -365,6 +365,8 @@ public class CmpMigration
 	{
 		var propertyDefinitions = _propertyDefinitionRepository.List(contentToUpdate.ContentTypeID).ToList();
 		var updated = false;
+		// Stored references carry no version, so the media's link is compared without its own.
+		var currentImageLink = currentImage.ContentLink.ToReferenceWithoutVersion();
 
 		foreach (var property in contentToUpdate.Property)
 		{
@@ -375,7 +377,7 @@ public class CmpMigration
 
 			if (property.Type == PropertyDataType.ContentReference)
 			{
-				if ((ContentReference)property.Value == currentImage.ContentLink)
+				if ((ContentReference)property.Value == currentImageLink)
 				{
 					contentToUpdate.Property[property.Name].Value = referenceInCmp;
 					updated = true;
@@ -388,7 +390,7 @@ public class CmpMigration
 				for (var index = 0; index < contentArea.Items.Count; index++)
 				{
 					var block = contentArea.Items[index];
-					if (block.ContentLink == currentImage.ContentLink)
+					if (block.ContentLink == currentImageLink)
 					{
 						block.ContentLink = referenceInCmp;
 						updated = true;
@@ -403,7 +405,7 @@ public class CmpMigration
 				var list = new List<ContentReference>();
 				foreach (var reference in references)
 				{
-					if (reference == currentImage.ContentLink)
+					if (reference == currentImageLink)
 					{
 						list.Add(referenceInCmp);
 						updated = true;

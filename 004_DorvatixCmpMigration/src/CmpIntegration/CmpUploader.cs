@@ -41,7 +41,7 @@ public class CmpUploader
 		}
 
 		var content = new StreamContent(stream);
-		content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("multi-form/form-data");
+		content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
 
 		form.Add(content, "file", name);
 

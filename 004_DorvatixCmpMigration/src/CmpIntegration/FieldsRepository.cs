@@ -78,8 +78,9 @@ public class FieldsRepository
 		{
 			await cw.SendAsync<CmpAssetPostResultDto>(url, HttpMethod.Put, updates.Select(x => new { x.type, x.id, x.values }).ToArray());
 		}
-		catch (Exception)
+		catch (Exception ex)
 		{
+			throw new ApplicationException($"Cannot set the fields of asset {assetId}: {ex.Message}", ex);
 		}
 	}
 
@@ -102,8 +103,9 @@ public class FieldsRepository
 				HttpMethod.Patch,
 				new { description = description ?? "", alt_text = altText ?? "" });
 		}
-		catch (Exception)
+		catch (Exception ex)
 		{
+			throw new ApplicationException($"Cannot set the alt text and description of image {assetId}: {ex.Message}", ex);
 		}
 	}
 
@@ -123,7 +125,7 @@ public class FieldsRepository
 			await UpdateImage(asset.Id, GetValue(CmpImageAttributes.AltText), GetValue(CmpImageAttributes.Description));
 		}
 
-		if (contentMedia.Property.Contains("Copyright"))
+		if (fieldsToImport.Keys.Any(x => contentMedia.Property.Contains(x)))
 		{
 			List<KeyValuePair<string, object>> cmsFields = new List<KeyValuePair<string, object>>();
 

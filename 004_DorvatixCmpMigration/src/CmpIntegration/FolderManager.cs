@@ -76,18 +76,25 @@ public class FolderManager
 			extraFilters = $"&parent_folder_id={parentFolderId}";
         }
 
-        // One request with offset 0 and page size 100. The parent filter is added only for a
+        // Pages of 100 are read until a short page. The parent filter is added only for a
         // non-root parent.
-        FoldersResponse result = await cy.SendAsync<FoldersResponse>($"folders?offset=0&page_size=100{extraFilters}", HttpMethod.Get);
+        List<CmpFolderDto> folders = new List<CmpFolderDto>();
+        FoldersResponse result;
+        do
+        {
+            result = await cy.SendAsync<FoldersResponse>($"folders?offset={folders.Count}&page_size=100{extraFilters}", HttpMethod.Get);
+            folders.AddRange(result.Data);
+        }
+        while (result.Data.Length == 100);
 
         if (string.IsNullOrWhiteSpace(parentFolderId))
         {
             parentFolderId = "";
         }
 
-		_cachedFolders[parentFolderId] = result.Data;
+		_cachedFolders[parentFolderId] = folders;
 
-		return result.Data;
+		return folders;
 	}
 
 	public async Task<string> EnsureFolder(
@@ -110,7 +117,7 @@ public class FolderManager
 
 			try
 			{
-				await cy.SendAsync<object>($"folder/{existingFolderWithSameName.Id}", HttpMethod.Delete);
+				await cy.SendAsync<object>($"folders/{existingFolderWithSameName.Id}", HttpMethod.Delete);
 			}
 			catch (HttpRequestException ex)
 			{
@@ -135,12 +142,12 @@ public class FolderManager
 
 		CmpFolderDto addedFolder = await cy.SendAsync<CmpFolderDto>($"folders", HttpMethod.Post, addFolderPostDto);
 
-		// The parent's cached listing is dropped so the next GetFolders call for it fetches the
-		// new folder.
-		if (!string.IsNullOrWhiteSpace(parentFolderId)
-			&& _cachedFolders.ContainsKey(parentFolderId))
+		// The parent's cached listing, the root's "" included, is dropped so the next GetFolders
+		// call for it fetches the new folder.
+		string cacheKey = string.IsNullOrWhiteSpace(parentFolderId) ? "" : parentFolderId;
+		if (_cachedFolders.ContainsKey(cacheKey))
 		{
-			_cachedFolders.Remove(parentFolderId);
+			_cachedFolders.Remove(cacheKey);
 		}
 
 		return addedFolder.Id;
