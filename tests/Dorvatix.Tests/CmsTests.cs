@@ -57,8 +57,8 @@ public class CmsTests : IClassFixture<ExampleSite>
         var middle = Add<ContentFolder>(top, "Middle");
         Add<ImageFile>(middle, "a.png");
         Add<ImageFile>(Add<ContentFolder>(middle, "Bottom"), "b.png");
-        var nested = new MigrationInfoLoader(store, null).Load(top).Node;
-        Assert.Equal(("2 subfolders", 2, 2), (nested.Children.Single().Name, nested.Children.Single().TotalNumberOfAssets, nested.Children.Single().NumberOfUnusedAssets));
+        var nested = Assert.Single(new MigrationInfoLoader(store, null).Load(top).Node.Children);
+        Assert.Equal(("2 subfolders", 2, 2), (nested.Name, nested.TotalNumberOfAssets, nested.NumberOfUnusedAssets));
     }
 
     [Fact]
