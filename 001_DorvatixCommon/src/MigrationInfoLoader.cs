@@ -128,8 +128,8 @@ namespace Dorvatix.Common
 
         private MigrationInfoNode GetFolderInfo(ContentFolder content)
         {
-            List<IContent> childrens = _contentRepository.GetChildren<IContent>(content.ContentLink).ToList();
-            List<IContentMedia> mediaContent = childrens.OfType<IContentMedia>().ToList();
+            List<IContent> children = _contentRepository.GetChildren<IContent>(content.ContentLink).ToList();
+            List<IContentMedia> mediaContent = children.OfType<IContentMedia>().ToList();
 
             int numberOfUsedAssets = 0;
             int numberOfUnusedAssets = 0;
@@ -146,10 +146,9 @@ namespace Dorvatix.Common
 
             // Each subfolder is analysed recursively, and subfolders with no assets at any depth
             // are dropped, so they neither appear as children nor count as subfolders.
-            List<MigrationInfoNode> subFolders = childrens
+            List<MigrationInfoNode> subFolders = children
                 .OfType<ContentFolder>()
                 .Select(GetFolderInfo)
-                .ToList()
                 .Where(x => x?.TotalNumberOfAssets > 0)
                 .ToList();
 

@@ -8,7 +8,7 @@ namespace Dorvatix.Common
 {
     public static class ServiceCollectionExtensions
     {
-        public static IServiceCollection AddCoreMigration(this IServiceCollection services, System.Action<MigrationOptions> cmpMigrationOptions = null)
+        public static IServiceCollection AddCoreMigration(this IServiceCollection services, System.Action<MigrationOptions> migrationOptions = null)
         {
             // Binding runs when the options are first resolved, so IConfiguration must be
             // registered by then.
@@ -16,8 +16,8 @@ namespace Dorvatix.Common
                 .AddOptions<MigrationOptions>()
                 .BindConfiguration("Dorvatix:Migration:Options");
 
-            if (cmpMigrationOptions != null)
-                services.Configure(cmpMigrationOptions);
+            if (migrationOptions != null)
+                services.Configure(migrationOptions);
 
             return services;
         }
