@@ -51,23 +51,23 @@ public class CmpUploader
         using var client = new HttpClient();
         using var multipartContent = new MultipartFormDataContent();
         
-        foreach (var key in uploadMetaFields)
+        foreach (var metaField in uploadMetaFields)
         {
-            var item = new StringContent($"{key.Value}");
+            var item = new StringContent($"{metaField.Value}");
             item.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data")
             {
-                Name = $"\"{key.Key}\""
+                Name = $"\"{metaField.Key}\""
             };
             multipartContent.Add(item);
         }
 
-        var streamConetnt = new StreamContent(stream);
-        streamConetnt.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data")
+        var streamContent = new StreamContent(stream);
+        streamContent.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data")
         {
             Name = "\"file\"",
             FileName = $"\"{Uri.EscapeDataString(name)}\""
         };
-        multipartContent.Add(streamConetnt);
+        multipartContent.Add(streamContent);
 
         using var request = new HttpRequestMessage(HttpMethod.Post, uploadUrl)
         {
@@ -93,8 +93,6 @@ public class CmpUploader
     {
         var uploadDto = GetUploadUrl();
 
-        var filename = GetUploadUrl();
-
         // upload_meta_fields should contain at least a key (filename)
         if (!uploadDto.Upload_meta_fields.ContainsKey("key")) throw new ApplicationException("Key was not returned");
 
@@ -110,8 +108,7 @@ public class CmpUploader
 
         // With ConcurrentDictionary.GetOrAdd, concurrent first calls for one folder may each run
         // the fetch, but only one list is stored.
-        var cached = _folderAssetsCache.GetOrAdd(folderId, _ => FetchAllAssetsInternal(folderId));
-        return cached;
+        return _folderAssetsCache.GetOrAdd(folderId, _ => FetchAllAssetsInternal(folderId));
     }
 
     /// <summary>
@@ -195,8 +192,7 @@ public class CmpUploader
 
     public CmpAssetPostResultDto TryFindAssetByName(string name, string folderId)
     {
-        var matches = TryFindAssetsByName(name, folderId);
-        return matches.FirstOrDefault();
+        return TryFindAssetsByName(name, folderId).FirstOrDefault();
     }
     /// <summary>
     /// The one-entry filter list is serialized to JSON, its UTF-8 bytes are Base64-encoded and then
@@ -250,7 +246,7 @@ public class CmpUploader
     /// </summary>
     public CmpAssetPostResultDto CreateAsset(string key, string assetName, string folderId)
     {
-        if (assetName.Length > PageSize) assetName = assetName[..PageSize];
+        if (assetName.Length > MaxTitleLength) assetName = assetName[..MaxTitleLength];
         var result = _client.SendAsync<CmpAssetPostResultDto>(
             "assets", 
             HttpMethod.Post,
@@ -262,6 +258,7 @@ public class CmpUploader
     }
 
     private const int PageSize = 100;
+    private const int MaxTitleLength = 100;
 }
 
 public class FieldFilter

@@ -154,16 +154,16 @@ public class FieldsRepository
 
         if (contentMedia is ImageData)
         {
-            UpdateImage(asset.Id, GetByValue("alt_text"), GetByValue("description"));
+            UpdateImage(asset.Id, GetByValue(CmpImageAttributes.AltText), GetByValue(CmpImageAttributes.Description));
             // Returns the value of the first mapped property that targets the given name and
             // exists on the media, or null when there is none or its value is not a string.
             string GetByValue(string value)
             {
-                foreach (var ft in fieldsToImport)
+                foreach (var field in fieldsToImport)
                 {
-                    if (ft.Value == value && contentMedia.Property.Contains(ft.Key))
+                    if (field.Value == value && contentMedia.Property.Contains(field.Key))
                     {
-                        return contentMedia.Property[ft.Key]?.Value as string;
+                        return contentMedia.Property[field.Key]?.Value as string;
                     }
                 }
                 return null;
@@ -171,17 +171,17 @@ public class FieldsRepository
         }
         if (fieldsToImport.Keys.Any(x => contentMedia.Property.Contains(x)))
         {
-            var dict = new List<KeyValuePair<string, object>>();
+            var cmsFields = new List<KeyValuePair<string, object>>();
 
-            foreach (var ia in fieldsToImport)
+            foreach (var field in fieldsToImport)
             {
-                if (ia.Value == "alt_text" || ia.Value == "description") continue;
-                if (contentMedia.Property.Contains(ia.Key)) dict.Add(new KeyValuePair<string, object>(ia.Value, contentMedia.Property[ia.Key]));
+                if (field.Value == CmpImageAttributes.AltText || field.Value == CmpImageAttributes.Description) continue;
+                if (contentMedia.Property.Contains(field.Key)) cmsFields.Add(new KeyValuePair<string, object>(field.Value, contentMedia.Property[field.Key]));
             }
 
             try
             {
-                AddFieldToAsset(asset.Id, dict);
+                AddFieldToAsset(asset.Id, cmsFields);
             }
             catch (Exception ex)
             {

@@ -17,7 +17,7 @@ using Optimizely.Cmp.Client;
 
 namespace Dorvatix.CmpMigration.Core;
 
-public  class FolderManager
+public class FolderManager
 {
     private readonly ICmpClient _client;
     private readonly IContentLoader _contentLoader;
@@ -101,21 +101,21 @@ public  class FolderManager
             }
         }
 
-        object obj;
+        object addFolderPostDto;
         // At the root level the request body leaves out parent_folder_id.
         if (string.IsNullOrWhiteSpace(parentFolderId))
-            obj = new
+            addFolderPostDto = new
             {
                 name = folderName
             };
         else
-            obj = new
+            addFolderPostDto = new
             {
                 name = folderName,
                 parent_folder_id = parentFolderId
             };
 
-        var result = _client.SendAsync<CmpFolderDto>("folders", HttpMethod.Post, obj).GetAwaiter().GetResult();
+        var result = _client.SendAsync<CmpFolderDto>("folders", HttpMethod.Post, addFolderPostDto).GetAwaiter().GetResult();
         // Invalidate cache for parent folder so subsequent lookups include this new folder
         _cachedFolders.TryRemove(string.IsNullOrWhiteSpace(parentFolderId) ? string.Empty : parentFolderId, out _);
         return result.Id;
