@@ -26,7 +26,9 @@ public class SiteTests : IClassFixture<ExampleSite>
 
     /// <summary>
     /// Starts a migration as the screen does and polls its status until this job has completed (a
-    /// job stamps the status when it starts, so an earlier job's Completed does not count).
+    /// job stamps the status when it starts, so an earlier job's Completed does not count). Like the
+    /// screen, it polls again after a failed poll: the status can fail while the running job adds
+    /// to the items it lists.
     /// </summary>
     private async Task<MigrationResult> Migrate(object request)
     {
@@ -35,8 +37,9 @@ public class SiteTests : IClassFixture<ExampleSite>
         response.EnsureSuccessStatusCode();
         for (var i = 0; i < 300; i++)
         {
-            var status = await GetJson(ImageVault + "ImageVaultMigration/GetMigrationStatus");
-            if (status.GetProperty("migrationPhase").GetString() == "Completed" && status.GetProperty("currentDateTime").GetDateTime() >= started)
+            var poll = await _site.Client.GetAsync(ImageVault + "ImageVaultMigration/GetMigrationStatus");
+            var status = poll.IsSuccessStatusCode ? JsonDocument.Parse(await poll.Content.ReadAsStringAsync()).RootElement : default;
+            if (poll.IsSuccessStatusCode && status.GetProperty("migrationPhase").GetString() == "Completed" && status.GetProperty("currentDateTime").GetDateTime() >= started)
                 break;
             await Task.Delay(100);
         }
