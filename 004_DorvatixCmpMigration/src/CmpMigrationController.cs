@@ -263,7 +263,7 @@ namespace Dorvatix.CmpMigration
             // out of the check. A null options value or mapping yields null here, which the next
             // test treats like an empty list.
             var migrationFields = _optionsAccessor.Value?.FieldMappings?.Values
-                .Where(x => x != "alt_text" && x != "description")
+                .Where(x => x != CmpImageAttributes.AltText && x != CmpImageAttributes.Description)
                 .ToList();
 
             // With nothing to check, an empty list is returned without contacting the library.
@@ -310,7 +310,7 @@ namespace Dorvatix.CmpMigration
         public IActionResult GetConfigurationFields()
         {
             // Returns the mappings as CmsName/CmpName pairs in the dictionary's enumeration order.
-            return  new JsonResult(_optionsAccessor.Value.FieldMappings.Select(migrationField => new MigrationField()
+            return new JsonResult(_optionsAccessor.Value.FieldMappings.Select(migrationField => new MigrationField()
             {
                     CmsName = migrationField.Key, CmpName = migrationField.Value
             }).ToList());

@@ -48,9 +48,8 @@ public class CmpUploader
 		var response = await httpClient.PostAsync(uploadUrl, form);
 		if (response.StatusCode != System.Net.HttpStatusCode.NoContent)
 		{
-			var code = response.StatusCode;
 			var responseContent = await response.Content.ReadAsStringAsync();
-			throw new ApplicationException(string.Format("Cannot upload file to CMP: {0}, {1}", code, responseContent));
+			throw new ApplicationException(string.Format("Cannot upload file to CMP: {0}, {1}", response.StatusCode, responseContent));
 		}
 	}
 
@@ -60,9 +59,7 @@ public class CmpUploader
 	/// </summary>
 	public async Task<string?> Upload(Stream stream, string name)
 	{
-		var urlResponse = await GetUploadUrl();
-		var uploadUrlDto = urlResponse;
-		await GetUploadUrl();
+		var uploadUrlDto = await GetUploadUrl();
 
 		if (!uploadUrlDto.Upload_meta_fields.ContainsKey("key"))
 			throw new ApplicationException("Key was not returned");
@@ -87,18 +84,18 @@ public class CmpUploader
 		var response = await client.SendAsync<AssetResponseDto>(url, HttpMethod.Get);
 		if (response is not null && response.Data is not null)
 		{
-			foreach (var dao in response.Data)
+			foreach (var asset in response.Data)
 			{
-				if (dao.Title?.ToLower() == name.ToLower())
+				if (asset.Title?.ToLower() == name.ToLower())
 				{
-					return dao;
+					return asset;
 				}
 
-				if (dao.Title?.ToLower() == fileName.ToLower())
+				if (asset.Title?.ToLower() == fileName.ToLower())
 				{
-					if (dao.File_extension?.ToLower() == extension?.ToLower())
+					if (asset.File_extension?.ToLower() == extension?.ToLower())
 					{
-						return dao;
+						return asset;
 					}
 				}
 			}
@@ -135,8 +132,6 @@ public class CmpUploader
 		}
 
 		var item = new { key = key, title = assetName, folder_id = folderId };
-		var createAssetResponse = await client.SendAsync<CmpAssetPostResultDto>("assets", HttpMethod.Post, item);
-
-		return createAssetResponse;
+		return await client.SendAsync<CmpAssetPostResultDto>("assets", HttpMethod.Post, item);
 	}
 }

@@ -9,18 +9,17 @@ using EPiServer.Core;
 using System.Net.Http;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using static Dorvatix.CmpMigration.CmpIntegration.FieldsRepository;
 
 namespace Dorvatix.CmpMigration.CmpIntegration;
 
 public class FieldsRepository
 {
-	private Optimizely.Cmp.Client.ICmpClient cw;
+	private Optimizely.Cmp.Client.ICmpClient _client;
 	private IEnumerable<CmpFieldDefinition> _fields;
 
 	public FieldsRepository(Optimizely.Cmp.Client.ICmpClient cmpClient)
 	{
-		cw = cmpClient;
+		_client = cmpClient;
 	}
 	public async Task<IEnumerable<CmpFieldDefinition>> GetFields()
 	{
@@ -31,7 +30,7 @@ public class FieldsRepository
 			return _fields;
 		}
 
-		CmpFieldsResponse response = await cw.SendAsync<CmpFieldsResponse>("fields?offset=0&page_size=100", HttpMethod.Get);
+		CmpFieldsResponse response = await _client.SendAsync<CmpFieldsResponse>("fields?offset=0&page_size=100", HttpMethod.Get);
 
 		_fields = response.data;
 
@@ -76,7 +75,7 @@ public class FieldsRepository
 
 		try
 		{
-			await cw.SendAsync<CmpAssetPostResultDto>(url, HttpMethod.Put, updates.Select(x => new { x.type, x.id, x.values }).ToArray());
+			await _client.SendAsync<CmpAssetPostResultDto>(url, HttpMethod.Put, updates.Select(x => new { x.type, x.id, x.values }).ToArray());
 		}
 		catch (Exception ex)
 		{
@@ -98,7 +97,7 @@ public class FieldsRepository
 
 		try
 		{
-			await cw.SendAsync<CmpAssetPostResultDto>(
+			await _client.SendAsync<CmpAssetPostResultDto>(
 				url,
 				HttpMethod.Patch,
 				new { description = description ?? "", alt_text = altText ?? "" });

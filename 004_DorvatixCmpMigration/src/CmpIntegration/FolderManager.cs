@@ -18,8 +18,8 @@ namespace Dorvatix.CmpMigration.CmpIntegration;
 
 public class FolderManager
 {
-    private Optimizely.Cmp.Client.ICmpClient cy;
-    private IContentLoader cz;
+    private Optimizely.Cmp.Client.ICmpClient _client;
+    private IContentLoader _contentLoader;
     /// <summary>
     /// Key is the parent folder id, or "" for the root listing.
     /// </summary>
@@ -27,8 +27,8 @@ public class FolderManager
 
 	public FolderManager(Optimizely.Cmp.Client.ICmpClient cmpClient, IContentLoader contentLoader)
 	{
-		cy = cmpClient;
-		cz = contentLoader;
+		_client = cmpClient;
+		_contentLoader = contentLoader;
         _cachedFolders = new Dictionary<string, IEnumerable<CmpFolderDto>>();
     }
 	public void ClearCache()
@@ -82,7 +82,7 @@ public class FolderManager
         FoldersResponse result;
         do
         {
-            result = await cy.SendAsync<FoldersResponse>($"folders?offset={folders.Count}&page_size=100{extraFilters}", HttpMethod.Get);
+            result = await _client.SendAsync<FoldersResponse>($"folders?offset={folders.Count}&page_size=100{extraFilters}", HttpMethod.Get);
             folders.AddRange(result.Data);
         }
         while (result.Data.Length == 100);
@@ -117,7 +117,7 @@ public class FolderManager
 
 			try
 			{
-				await cy.SendAsync<object>($"folders/{existingFolderWithSameName.Id}", HttpMethod.Delete);
+				await _client.SendAsync<object>($"folders/{existingFolderWithSameName.Id}", HttpMethod.Delete);
 			}
 			catch (HttpRequestException ex)
 			{
@@ -140,7 +140,7 @@ public class FolderManager
 			addFolderPostDto = new { name = folderName, parent_folder_id = parentFolderId };
 		}
 
-		CmpFolderDto addedFolder = await cy.SendAsync<CmpFolderDto>($"folders", HttpMethod.Post, addFolderPostDto);
+		CmpFolderDto addedFolder = await _client.SendAsync<CmpFolderDto>($"folders", HttpMethod.Post, addFolderPostDto);
 
 		// The parent's cached listing, the root's "" included, is dropped so the next GetFolders
 		// call for it fetches the new folder.
@@ -157,23 +157,23 @@ public class FolderManager
 	{
 		// Ancestors are reversed to put them in root-first order, so each folder is created under
 		// the one before it.
-		var contentPathById = cz.GetAncestors(parentContent.ContentLink).ToList();
-		contentPathById.Reverse();
+		var ancestors = _contentLoader.GetAncestors(parentContent.ContentLink).ToList();
+		ancestors.Reverse();
 
 		string parentFolderId = cmpRootFolderId;
 
 		if (cmsRootFolder != null)
 		{
-			// Remove all ancestors up until starting point, since starting point is already crated in CMP
-			var startingPoint = contentPathById.FirstOrDefault(x => x.ContentLink == cmsRootFolder.ContentLink);
+			// Remove all ancestors up until starting point, since starting point is already created in CMP
+			var startingPoint = ancestors.FirstOrDefault(x => x.ContentLink == cmsRootFolder.ContentLink);
 			// If the starting point is not among the ancestors, IndexOf gives -1 and Skip(0) keeps
 			// the whole path. For example, for [Root, GlobalBlockFolder, A, B], A is created under
 			// cmpRootFolderId, B under A, and B's id is returned.
-			var indexOfStartingPoint = contentPathById.IndexOf(startingPoint);
-			contentPathById = contentPathById.Skip(indexOfStartingPoint + 1).ToList();
+			var indexOfStartingPoint = ancestors.IndexOf(startingPoint);
+			ancestors = ancestors.Skip(indexOfStartingPoint + 1).ToList();
 		}
 
-		foreach (IContent content in contentPathById)
+		foreach (IContent content in ancestors)
 		{
 			// The CMS root and the global block folder have no CMP folder and are passed over.
 			if (content.ContentLink == ContentReference.RootPage
