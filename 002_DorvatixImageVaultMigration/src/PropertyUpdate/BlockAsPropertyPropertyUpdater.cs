@@ -60,8 +60,8 @@ public class BlockAsPropertyPropertyUpdater : IPropertyUpdater
         MigrationSettings settings,
         IList<ImageVault.Common.Data.Vault> vaults)
     {
-        ContentTypeWithImageVaultProperties? contentCTWIVP = _imageVaultPropertyScanner.GetBlockAsProperties(contentItem.ContentTypeID);
-        if (!contentCTWIVP.Properties.Any())
+        ContentTypeWithImageVaultProperties? contentTypeWithImageVaultProperties = _imageVaultPropertyScanner.GetBlockAsProperties(contentItem.ContentTypeID);
+        if (!contentTypeWithImageVaultProperties.Properties.Any())
         {
             return PropertyUpdaterResult.Empty();
         }
@@ -75,18 +75,18 @@ public class BlockAsPropertyPropertyUpdater : IPropertyUpdater
         }
 
         List<ImageVaultAssetUsage> usages = new();
-        foreach (PropertyDefinition? pd in contentCTWIVP.Properties)
+        foreach (PropertyDefinition? propertyDefinition in contentTypeWithImageVaultProperties.Properties)
         {
             // A block property left unset comes back null and is logged and passed over rather
             // than treated as an error.
-            BlockData? blockData = contentData.GetPropertyValue<BlockData>(pd.Name);
+            BlockData? blockData = contentData.GetPropertyValue<BlockData>(propertyDefinition.Name);
             if (blockData is null)
             {
-                _logger.LogInformation($"{_migrationResult.JobId} - BlockAsProperty property {pd.Name} on {contentItem.ContentLink} is null");
+                _logger.LogInformation($"{_migrationResult.JobId} - BlockAsProperty property {propertyDefinition.Name} on {contentItem.ContentLink} is null");
                 continue;
             }
 
-            ImageVaultAssetUsage? usage = ProcessBlockAsProperty(blockData, contentItem, pd, mappings, settings, vaults);
+            ImageVaultAssetUsage? usage = ProcessBlockAsProperty(blockData, contentItem, propertyDefinition, mappings, settings, vaults);
             if (usage is not null)
             {
                 usages.Add(usage);
@@ -105,15 +105,15 @@ public class BlockAsPropertyPropertyUpdater : IPropertyUpdater
         MigrationSettings settings,
         IList<ImageVault.Common.Data.Vault> vaults)
     {
-        ContentTypeWithImageVaultProperties? blockCTWIVP = _imageVaultPropertyScanner.GetMediaReferenceProperties(blockData.ContentTypeID);
-        if (blockCTWIVP is not null)
+        ContentTypeWithImageVaultProperties? mediaReferenceProperties = _imageVaultPropertyScanner.GetMediaReferenceProperties(blockData.ContentTypeID);
+        if (mediaReferenceProperties is not null)
         {
             // Returns on the first property that yields a usage, so further media reference
             // properties on the same block are not visited; a null usage (unset value, no target
             // attribute, wrong language, no mapping) moves on to the next property.
-            foreach (PropertyDefinition? pd in blockCTWIVP.Properties)
+            foreach (PropertyDefinition? propertyDefinition in mediaReferenceProperties.Properties)
             {
-                ImageVaultAssetUsage? usage = ProcessMediaReferenceProperty(blockData, pd, parentContent, parentPropertyDefinition, mappings, settings, vaults);
+                ImageVaultAssetUsage? usage = ProcessMediaReferenceProperty(blockData, propertyDefinition, parentContent, parentPropertyDefinition, mappings, settings, vaults);
                 if (usage is not null)
                 {
                     return usage;
@@ -135,8 +135,8 @@ public class BlockAsPropertyPropertyUpdater : IPropertyUpdater
     {
         // Id identifies the source image and is the key into mappings; Effects carries the edits
         // applied to that image.
-        MediaReference imageVaultValueV2 = blockData.GetPropertyValue<MediaReference>(propertyDefinition.Name);
-        if (imageVaultValueV2 is null)
+        MediaReference originalValue = blockData.GetPropertyValue<MediaReference>(propertyDefinition.Name);
+        if (originalValue is null)
         {
             return null;
         }
@@ -149,11 +149,11 @@ public class BlockAsPropertyPropertyUpdater : IPropertyUpdater
 
         // Resolves the name of the block property that receives the new reference; the value is
         // read from one property and written to this other one.
-        string? attribute = _propertyMatcher.GetUpdatedPropertyName(
+        string? updatedPropertyName = _propertyMatcher.GetUpdatedPropertyName(
             mediaReferencePropertyInfo.ContentType,
             propertyDefinition);
 
-        if (attribute is null)
+        if (updatedPropertyName is null)
         {
             _logger.LogInformation($"{_migrationResult.JobId} - Property {propertyDefinition.Name} on inline block skipped (attribute mode w/o attribute)");
             return null;
@@ -169,52 +169,52 @@ public class BlockAsPropertyPropertyUpdater : IPropertyUpdater
         }
 
         // Check if mapping exists for this media reference: If settings.MigrateFromCMSNode is set, we support on-demand migration of media items
-        if (!mappings.TryGetValue(imageVaultValueV2.Id, out string? destinationFileId))
+        if (!mappings.TryGetValue(originalValue.Id, out string? destinationFileId))
         {
             if (settings.MigrateFromCMSNode is not null)
             {
                 // On-demand migration for inline blocks: migrate the media item and add to mappings
-                _logger.LogInformation($"{_migrationResult.JobId} - On-demand migrating media id={imageVaultValueV2.Id} for inline block in {parentContent.ContentLink} property {parentPropertyDefinition.Name}");
+                _logger.LogInformation($"{_migrationResult.JobId} - On-demand migrating media id={originalValue.Id} for inline block in {parentContent.ContentLink} property {parentPropertyDefinition.Name}");
 
                 // MigrateItem gets the same mappings dictionary and is expected to add the new id
                 // to it; the second lookup below confirms whether it did.
                 _imageVaultMediaItemMigrator.MigrateItem(
                     settings.TargetType,
-                    imageVaultValueV2.Id,
+                    originalValue.Id,
                     settings.FolderId,
                     mappings,
                     settings.MatchAssetsByName,
                     settings.DryRun,
-                    true, // isMedia for inline block properties
+                    hasMappedProperty: true,
                     vaults);
             }
             else
             {
                 // Vault mode: no mapping file, on-demand migration not supported
-                _logger.LogInformation($"{_migrationResult.JobId} - No mapping for media id={imageVaultValueV2.Id} (vault mode), skipping property {propertyDefinition.Name} on inline block");
+                _logger.LogInformation($"{_migrationResult.JobId} - No mapping for media id={originalValue.Id} (vault mode), skipping property {propertyDefinition.Name} on inline block");
                 return null;
             }
         }
 
         // Re-check mapping after potential on-demand migration
-        if (!mappings.TryGetValue(imageVaultValueV2.Id, out destinationFileId))
+        if (!mappings.TryGetValue(originalValue.Id, out destinationFileId))
         {
-            _logger.LogWarning($"{_migrationResult.JobId} - Mapping still missing after migration attempt for media id={imageVaultValueV2.Id} on inline block");
+            _logger.LogWarning($"{_migrationResult.JobId} - Mapping still missing after migration attempt for media id={originalValue.Id} on inline block");
             return null;
         }
 
         // The reference written later is built from this entry's NewFileId; destinationFileId from
         // the mappings only appears in the dry-run log.
-        ImageVaultMigrationResult? newMediaItem = _migrationResult.MigratedItems.FirstOrDefault(x => x.OriginalFileId == imageVaultValueV2.Id);
+        ImageVaultMigrationResult? newMediaItem = _migrationResult.MigratedItems.FirstOrDefault(x => x.OriginalFileId == originalValue.Id);
         if (newMediaItem is null)
         {
-            _logger.LogWarning($"{_migrationResult.JobId} - Migration result not found for mapped (media id={imageVaultValueV2.Id}) on inline block");
+            _logger.LogWarning($"{_migrationResult.JobId} - Migration result not found for mapped (media id={originalValue.Id}) on inline block");
             return null;
         }
 
         // Materialised once because the list is both stored on the usage and passed to
         // GetUpdatedMediaReference, where an empty list means the plain migrated file is used.
-        List<ImageVault.Common.Data.Effects.Effect> imageVaultEffects = imageVaultValueV2.Effects.ToList();
+        List<ImageVault.Common.Data.Effects.Effect> imageVaultEffects = originalValue.Effects.ToList();
 
         ContentReference parentContentReference = parentContent.ContentLink.ToReferenceWithoutVersion();
         // Example: parent page Start with block property Hero holding media property Image gives
@@ -237,13 +237,13 @@ public class BlockAsPropertyPropertyUpdater : IPropertyUpdater
         // SKIP IF VALUE IS ALREADY SET
         if (settings.SkipAlreadyMappedProperties)
         {
-            // Checks the target attribute rather than the source property, so a block that already
+            // Checks the target property rather than the source property, so a block that already
             // holds a rewritten value is left alone.
-            PropertyData? existingProperty = blockData.Property.Get(attribute);
+            PropertyData? existingProperty = blockData.Property.Get(updatedPropertyName);
             if (existingProperty is not null && !existingProperty.IsNull)
             {
                 usage.PropertyMigrationStatus = PropertyMigrationStatus.Skipped;
-                _logger.LogInformation($"{_migrationResult.JobId} - Property {attribute} on inline block already has a value, skipping (SkipAlreadyMappedProperties=true)");
+                _logger.LogInformation($"{_migrationResult.JobId} - Property {updatedPropertyName} on inline block already has a value, skipping (SkipAlreadyMappedProperties=true)");
                 return usage;
             }
         }
@@ -252,7 +252,7 @@ public class BlockAsPropertyPropertyUpdater : IPropertyUpdater
         if (settings.DryRun)
         {
             usage.PropertyMigrationStatus = PropertyMigrationStatus.DryRun;
-            _logger.LogInformation($"{_migrationResult.JobId} - DryRun: would update property {attribute} on inline block -> {destinationFileId}");
+            _logger.LogInformation($"{_migrationResult.JobId} - DryRun: would update property {updatedPropertyName} on inline block -> {destinationFileId}");
             return usage;
         }
 
@@ -261,7 +261,7 @@ public class BlockAsPropertyPropertyUpdater : IPropertyUpdater
             // Set new value on block
             UpdatePropertyResult updatedRefResult = _cmsPropertyUpdater.GetUpdatedMediaReference(
                 settings.TargetType,
-                imageVaultValueV2,
+                originalValue,
                 newMediaItem,
                 settings.FolderId,
                 imageVaultEffects,
@@ -281,7 +281,7 @@ public class BlockAsPropertyPropertyUpdater : IPropertyUpdater
             BlockData blockDataCopy = (BlockData)parentContent.Property[parentPropertyDefinition.Name].Value;
             // The new reference is set on the parent's property value and nothing is saved here,
             // so persisting the parent content is left to code outside this class.
-            blockDataCopy.Property[attribute].Value = updatedRefResult.ContentReference;
+            blockDataCopy.Property[updatedPropertyName].Value = updatedRefResult.ContentReference;
             usage.PropertyMigrationStatus = PropertyMigrationStatus.Success;
             _logger.LogInformation($"{_migrationResult.JobId} - Updated property {propertyDefinition.Name} on contentLink {parentContentReference}");
         }

@@ -75,7 +75,7 @@ namespace Dorvatix.ImageVaultMigration.PropertyUpdate
 
             // The log entry above is written before this check, so a non-ContentData item is
             // logged and then returns an empty result.
-            if (contentItem is not ContentData standardPage)
+            if (contentItem is not ContentData contentData)
             {
                 return PropertyUpdaterResult.Empty();
             }
@@ -84,7 +84,7 @@ namespace Dorvatix.ImageVaultMigration.PropertyUpdate
 
             foreach (var propertyDefinition in contentTypeWithImageVaultProperties.Properties)
             {
-                var contentArea = standardPage.GetPropertyValue<ContentArea>(propertyDefinition.Name);
+                var contentArea = contentData.GetPropertyValue<ContentArea>(propertyDefinition.Name);
                 // A property is skipped when its value is null, has no items, or has only items
                 // without an inline block.
                 if (contentArea?.Items == null || !contentArea.Items.Any() || contentArea.Items.All(x => x.InlineBlock == null))
@@ -196,7 +196,7 @@ namespace Dorvatix.ImageVaultMigration.PropertyUpdate
 
             // When the media id has no mapping, it is migrated on demand only if
             // MigrateFromCMSNode is set; otherwise the property is skipped.
-            if (!mappings.TryGetValue(originalValue.Id, out var newImageVaultId))
+            if (!mappings.TryGetValue(originalValue.Id, out var updatedAssetId))
             {
                 if (settings.MigrateFromCMSNode != null)
                 {
@@ -223,7 +223,7 @@ namespace Dorvatix.ImageVaultMigration.PropertyUpdate
                 }
             }
 
-            if (!mappings.TryGetValue(originalValue.Id, out newImageVaultId))
+            if (!mappings.TryGetValue(originalValue.Id, out updatedAssetId))
             {
                 _logger.LogWarning("{JobId} - Mapping still missing after migration attempt for media id={MediaId} on inline block",
                     _migrationResult.JobId, originalValue.Id);
@@ -288,7 +288,7 @@ namespace Dorvatix.ImageVaultMigration.PropertyUpdate
                 _logger.LogInformation("{JobId} - DryRun: would update property {PropertyName} on inline block -> {NewImageVaultId}",
                                        _migrationResult.JobId,
                                        updatedPropertyName,
-                                       newImageVaultId);
+                                       updatedAssetId);
                 return propertyUsageData;
             }
 

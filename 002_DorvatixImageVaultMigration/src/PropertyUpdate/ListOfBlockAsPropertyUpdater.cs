@@ -53,11 +53,11 @@ namespace Dorvatix.ImageVaultMigration.PropertyUpdate
         /// </summary>
         public PropertyUpdaterResult UpdateProperties(IContent contentItem, Dictionary<int, string> mappings, MigrationSettings settings, IList<Vault> vaults)
         {
-            var contentMediaProperties = imageVaultPropertyScanner.GetListOfBlockAsProperties(contentItem.ContentTypeID);
+            var contentTypeWithImageVaultProperties = imageVaultPropertyScanner.GetListOfBlockAsProperties(contentItem.ContentTypeID);
 
             // A content type with no list-of-block properties yields an empty result before
             // anything is logged.
-            if (!contentMediaProperties.Properties.Any())
+            if (!contentTypeWithImageVaultProperties.Properties.Any())
             {
                 return PropertyUpdaterResult.Empty();
             }
@@ -73,7 +73,7 @@ namespace Dorvatix.ImageVaultMigration.PropertyUpdate
 
             var allAssetUsages = new List<ImageVaultAssetUsage>();
 
-            foreach (var propertyDefinition in contentMediaProperties.Properties)
+            foreach (var propertyDefinition in contentTypeWithImageVaultProperties.Properties)
             {
                 var blockDataList = contentData.GetPropertyValue<IEnumerable<BlockData>>(propertyDefinition.Name);
                 // An unset list property has no blocks to inspect, so it is logged and skipped.
@@ -277,7 +277,7 @@ namespace Dorvatix.ImageVaultMigration.PropertyUpdate
 
                 // The block list is read again from the parent's property, and the target is set
                 // on the block at the recorded index.
-                var updatedBlocks = ((IEnumerable<BlockData>)(parentContent as IContentData).Property[parentPropertyDefinition.Name].Value).ToArray();
+                var updatedBlocks = ((IEnumerable<BlockData>)parentContent.Property[parentPropertyDefinition.Name].Value).ToArray();
                 updatedBlocks[index].Property[contentTypePropertyName].Value = updatedPropertyValue.ContentReference;
                 assetUsage.PropertyMigrationStatus = PropertyMigrationStatus.Success;
 

@@ -482,8 +482,7 @@ public class XHtmlPropertyUpdater : IPropertyUpdater
         {
             // The whole parsed document is serialized again, including every rewritten img, and is
             // marked as modified.
-            var updatedHtml = doc.DocumentNode.InnerHtml;
-            finalXhtml = new XhtmlString(updatedHtml);
+            finalXhtml = new XhtmlString(doc.DocumentNode.InnerHtml);
             finalXhtml.IsModified = true;
 
         }
@@ -505,7 +504,7 @@ public class XHtmlPropertyUpdater : IPropertyUpdater
         // Writes only if at least one usage is Success, DryRun or Unknown. For example, with one
         // Success and one Exception the value is saved with the successful rewrite, but if every
         // usage is Skipped or Exception nothing is written.
-        if (usages.ToList().Where(x => x.PropertyMigrationStatus is PropertyMigrationStatus.Success or PropertyMigrationStatus.DryRun or PropertyMigrationStatus.Unknown).Any())
+        if (usages.Where(x => x.PropertyMigrationStatus is PropertyMigrationStatus.Success or PropertyMigrationStatus.DryRun or PropertyMigrationStatus.Unknown).Any())
         {
             contentItem.SetPropertyValue(propertyDefinitionName, updatedValue);
         }
