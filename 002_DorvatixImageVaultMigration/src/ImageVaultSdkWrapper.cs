@@ -258,38 +258,38 @@ namespace Dorvatix.ImageVaultMigration
 
             var metaDictionary = new Dictionary<string,object>()
             {
-                { "IvMediaId", mediaItem.Id},
-                { "IvDateAdded", mediaItem.DateAdded },
-                { "IvAddedBy", mediaItem.AddedBy },
-                { "IvVaultId", vaultId },
-                { "IvVaultName", vault.Name },
-                { "IvState", mediaItem.State.ToString()}
+                { MigrationServiceCms.IvMediaId, mediaItem.Id},
+                { MigrationServiceCms.IvDateAdded, mediaItem.DateAdded },
+                { MigrationServiceCms.IvAddedBy, mediaItem.AddedBy },
+                { MigrationServiceCms.IvVaultId, vaultId },
+                { MigrationServiceCms.IvVaultName, vault.Name },
+                { MigrationServiceCms.IvState, mediaItem.State.ToString()}
             };
 
             // Optional keys are added only when their collection is non-null and non-empty.
             // Categories become a comma-separated list of names, for example "Nature, Travel".
             if(mediaItem.Categories != null && mediaItem.Categories.Any())
             {
-                var cat = mediaItem.Categories.Select(c => c.Name).ToList();
-                metaDictionary["IvCategories"] = string.Join(", ", cat);
+                var categoryNames = mediaItem.Categories.Select(c => c.Name).ToList();
+                metaDictionary[MigrationServiceCms.IvCategories] = string.Join(", ", categoryNames);
             }
             if (mediaItem.Agreements != null && mediaItem.Agreements.Any())
             {
                 // Agreements and publish information are stored as JSON strings, so every
                 // dictionary value stays a single scalar.
-                metaDictionary["IvAgreement"] = System.Text.Json.JsonSerializer.Serialize(mediaItem.Agreements);
+                metaDictionary[MigrationServiceCms.IvAgreement] = System.Text.Json.JsonSerializer.Serialize(mediaItem.Agreements);
             }
 
             if (mediaItem.PublishInformation != null && mediaItem.PublishInformation.Any())
             {
-                metaDictionary["IvPublishingSources"] = System.Text.Json.JsonSerializer.Serialize(mediaItem.PublishInformation);
+                metaDictionary[MigrationServiceCms.IvPublishingSources] = System.Text.Json.JsonSerializer.Serialize(mediaItem.PublishInformation);
             }
 
             if (effects != null && effects.Any())
             {
                 // Each effect is stored by its ToString text inside a JSON array. Add cannot
                 // collide here because no earlier step sets this key.
-                metaDictionary.Add("IvEffectUsed", System.Text.Json.JsonSerializer.Serialize(effects.Select(x => x.ToString())));
+                metaDictionary.Add(MigrationServiceCms.IvEffectUsed, System.Text.Json.JsonSerializer.Serialize(effects.Select(x => x.ToString())));
             }
 
             return new ImageVaultMedia
@@ -307,10 +307,8 @@ namespace Dorvatix.ImageVaultMigration
         public Media GetMedia(int mediaId)
         {
             var client = _clientFactory.GetSdkClient();
-            var media = client.Load<Media>(mediaId)
+            return client.Load<Media>(mediaId)
                 .FirstOrDefault();
-
-            return media;
         }
 
         /// <summary>
@@ -320,11 +318,9 @@ namespace Dorvatix.ImageVaultMigration
         public Thumbnail GetThumbnail(int mediaId)
         {            
             var client = _clientFactory.GetSdkClient();
-            var thumbnail = client.Load<Thumbnail>(mediaId)
+            return client.Load<Thumbnail>(mediaId)
                 .Resize(120, 120, ResizeMode.ScaleToFill)
                 .SingleOrDefault();
-
-            return thumbnail;
         }
 
         /// <summary>
@@ -499,9 +495,8 @@ namespace Dorvatix.ImageVaultMigration
         {
             _logger.LogInformation($"Retrieving vault statistics for vault {vaultId}");
 
-            var imageVaultQueryBuilder = new MediaItemQuery();
-            imageVaultQueryBuilder.Filter.VaultId.Add(vaultId);
-            var vaultQuery = imageVaultQueryBuilder;
+            var vaultQuery = new MediaItemQuery();
+            vaultQuery.Filter.VaultId.Add(vaultId);
 
             var result = _clientFactory.GetSdkClient().CreateChannel<IMediaService>().Find(vaultQuery);
 
@@ -514,10 +509,8 @@ namespace Dorvatix.ImageVaultMigration
         {
             var client = _clientFactory.GetSdkClient();
             
-            var media = client.Load<Media>(id)
+            return client.Load<Media>(id)
                 .FirstOrDefault();
-
-            return media;
         }
 
         /// <summary>

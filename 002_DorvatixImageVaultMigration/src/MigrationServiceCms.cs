@@ -117,7 +117,6 @@ namespace Dorvatix.ImageVaultMigration
                 // "Logo.PNG" an existing child named "logo.png" counts as already migrated and no
                 // download happens.
                 var existing = this._contentRepository.GetChildren<IContent>(parentReference)
-                    .ToList()
                     .FirstOrDefault(x => x.Name.Equals(result.FileName, StringComparison.OrdinalIgnoreCase));
 
                 if (existing != null)

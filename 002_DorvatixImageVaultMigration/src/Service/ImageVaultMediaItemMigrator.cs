@@ -98,7 +98,7 @@ namespace Dorvatix.ImageVaultMigration.Service
 
             // The original link is the configured client URL followed by /organize/Items/ and the
             // id. When no URL is set, only the path remains.
-            var migrationResult = new ImageVaultMigrationResult
+            var itemResult = new ImageVaultMigrationResult
             {
                 FileName = imageVaultMedia.Name,
                 OriginalFileId = imageVaultMedia.Id,
@@ -112,12 +112,12 @@ namespace Dorvatix.ImageVaultMigration.Service
             {
                 if (dryRun)
                 {
-                    migrationResult.AssetMigrationResultType = ImageVaultMigrationResultType.DryRun;
+                    itemResult.AssetMigrationResultType = ImageVaultMigrationResultType.DryRun;
                     // A dry run uploads nothing and maps the item to the root page reference
                     // string instead of a real new id. Each id may be migrated only once per
                     // mappings dictionary, because Dictionary.Add throws on a duplicate key.
                     var newFileId = ContentReference.RootPage.ToString();
-                    migrationResult.NewFileId = newFileId;
+                    itemResult.NewFileId = newFileId;
                     mappings.Add(mediaItemId, newFileId);
                 }
                 else
@@ -125,12 +125,12 @@ namespace Dorvatix.ImageVaultMigration.Service
                     try
                     {
                         _logger.LogInformation($"{_migrationResult.JobId} - Uploading media item id={imageVaultMedia.Id} to {targetType}");
-                        // The service receives migrationResult, and the new id is read back from
+                        // The service receives itemResult, and the new id is read back from
                         // it afterwards. The mapping is added only after the call returns, so a
                         // failed upload leaves no mapping.
-                        long bytesProcessed = _migrationService.MigrateItem(targetType, migrationResult, imageVaultMedia, folderId, matchAssetsByName);
-                        _logger.LogInformation($"{_migrationResult.JobId} - Completed migration for media item id={imageVaultMedia.Id}, newId={migrationResult.NewFileId}");
-                        mappings.Add(mediaItemId, migrationResult.NewFileId);
+                        long bytesProcessed = _migrationService.MigrateItem(targetType, itemResult, imageVaultMedia, folderId, matchAssetsByName);
+                        _logger.LogInformation($"{_migrationResult.JobId} - Completed migration for media item id={imageVaultMedia.Id}, newId={itemResult.NewFileId}");
+                        mappings.Add(mediaItemId, itemResult.NewFileId);
                         
                         // The byte total is only ever added to under the shared result's lock.
                         lock (_migrationResult.Lock)
@@ -144,17 +144,17 @@ namespace Dorvatix.ImageVaultMigration.Service
                         // stored on the item result with the full exception text instead of being
                         // thrown.
                         _logger.LogError(ex, $"{_migrationResult.JobId} - Failed migrating media item id={imageVaultMedia.Id}");
-                        migrationResult.AssetMigrationResultType = ImageVaultMigrationResultType.Exception;
-                        migrationResult.ErrorMessage = $"Could not upload media to {targetType}. " + ex;
+                        itemResult.AssetMigrationResultType = ImageVaultMigrationResultType.Exception;
+                        itemResult.ErrorMessage = $"Could not upload media to {targetType}. " + ex;
                     }
                 }
             }
             else
             {
-                migrationResult.AssetMigrationResultType = ImageVaultMigrationResultType.SkippedBecauseOfLackOfAttribute;
+                itemResult.AssetMigrationResultType = ImageVaultMigrationResultType.SkippedBecauseOfLackOfAttribute;
             }
             
-            _migrationResult.MigratedItems.Add(migrationResult);
+            _migrationResult.MigratedItems.Add(itemResult);
             _migrationResult.CurrentDateTime = DateTime.Now;
             _migrationResult.ProcessedImageVaultItemsCount++;
         }
