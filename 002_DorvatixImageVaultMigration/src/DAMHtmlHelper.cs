@@ -17,28 +17,28 @@ namespace Dorvatix.ImageVaultMigration;
 
 public static class DAMHtmlHelper {
     public static IHtmlContent ConditionalMediaPropertyFor<TModel>(this IHtmlHelper<TModel> html,
-        Expression<Func<TModel, MediaReference>> oldProperExpression, Expression<Func<TModel, ContentReference>> newPropertyExpression) {
+        Expression<Func<TModel, MediaReference>> oldPropertyExpression, Expression<Func<TModel, ContentReference>> newPropertyExpression) {
 
         // The strategy is looked up on each call rather than cached, so its flag is read at render
         // time.
         return ServiceLocator.Current.GetInstance<IImageVaultMigrationRenderingStrategy>().UseImageVaultToRenderImages
-            ? html.PropertyFor(GetPropertyName(oldProperExpression), null, null,
-                oldProperExpression, templateName =>
-                    !string.IsNullOrEmpty(templateName) ? html.DisplayFor(oldProperExpression, templateName) : html.DisplayFor(oldProperExpression))
+            ? html.PropertyFor(GetPropertyName(oldPropertyExpression), null, null,
+                oldPropertyExpression, templateName =>
+                    !string.IsNullOrEmpty(templateName) ? html.DisplayFor(oldPropertyExpression, templateName) : html.DisplayFor(oldPropertyExpression))
             : html.PropertyFor(GetPropertyName(newPropertyExpression), null, null,
                 newPropertyExpression, templateName =>
                     !string.IsNullOrEmpty(templateName) ? html.DisplayFor(newPropertyExpression, templateName) : html.DisplayFor(newPropertyExpression));
     }
 
     public static IHtmlContent ConditionalXhtmlContentPropertyFor<TModel>(this IHtmlHelper<TModel> html,
-        Expression<Func<TModel, XhtmlString>> oldProperExpression, Expression<Func<TModel, XhtmlString>> newPropertyExpression) {
+        Expression<Func<TModel, XhtmlString>> oldPropertyExpression, Expression<Func<TModel, XhtmlString>> newPropertyExpression) {
 
         // Same choice as the media helper, but both sides are XhtmlString, so old and new
         // rich-text fields can sit side by side on one model.
         return ServiceLocator.Current.GetInstance<IImageVaultMigrationRenderingStrategy>().UseImageVaultToRenderImages
-            ? html.PropertyFor(GetPropertyName(oldProperExpression), null, null,
-                oldProperExpression, templateName =>
-                    !string.IsNullOrEmpty(templateName) ? html.DisplayFor(oldProperExpression, templateName) : html.DisplayFor(oldProperExpression))
+            ? html.PropertyFor(GetPropertyName(oldPropertyExpression), null, null,
+                oldPropertyExpression, templateName =>
+                    !string.IsNullOrEmpty(templateName) ? html.DisplayFor(oldPropertyExpression, templateName) : html.DisplayFor(oldPropertyExpression))
             : html.PropertyFor(GetPropertyName(newPropertyExpression), null, null,
                 newPropertyExpression, templateName =>
                     !string.IsNullOrEmpty(templateName) ? html.DisplayFor(newPropertyExpression, templateName) : html.DisplayFor(newPropertyExpression));
@@ -49,12 +49,12 @@ public static class DAMHtmlHelper {
     /// operand. For m =&gt; m.A.B it yields B, the outermost member. Any other body, such as a
     /// method call, throws FormatException.
     /// </summary>
-    internal static string GetPropertyName<TModel, TValue>(Expression<Func<TModel, TValue>> contentData) {
-        if (TryGetPropertyName(contentData.Body as MemberExpression, out string propertyName)) {
+    internal static string GetPropertyName<TModel, TValue>(Expression<Func<TModel, TValue>> propertyExpression) {
+        if (TryGetPropertyName(propertyExpression.Body as MemberExpression, out string propertyName)) {
             return propertyName;
         }
 
-        if (contentData.Body is UnaryExpression expression && TryGetPropertyName(expression.Operand as MemberExpression, out propertyName)) {
+        if (propertyExpression.Body is UnaryExpression expression && TryGetPropertyName(expression.Operand as MemberExpression, out propertyName)) {
             return propertyName;
         }
 

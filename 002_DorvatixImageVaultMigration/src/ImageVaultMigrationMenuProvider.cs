@@ -12,17 +12,17 @@ namespace Dorvatix.ImageVaultMigration;
 [MenuProvider]
 public class ImageVaultMigrationMenuProvider : IMenuProvider {
     public IEnumerable<MenuItem> GetMenuItems() {
-        var migrationRootMenuItem = new UrlMenuItem("Dorvatix ImageVault browser", "/global/cms/admin/dorvatixImageVaultBrowser", Paths.ToResource(GetType(), "ImageVaultBrowser/Index")) {
+        var browserMenuItem = new UrlMenuItem("Dorvatix ImageVault browser", "/global/cms/admin/dorvatixImageVaultBrowser", Paths.ToResource(GetType(), "ImageVaultBrowser/Index")) {
             // Never shown in the menu, so only the migration entry appears.
             IsAvailable = _ => false,
             SortIndex = 100
         };
 
-        var migrationSubMenuItem = new UrlMenuItem("Dorvatix ImageVault migration", "/global/cms/admin/dorvatixImageVaultMigration", Paths.ToResource(GetType(), "ImageVaultMigration/Index")) {
+        var migrationMenuItem = new UrlMenuItem("Dorvatix ImageVault migration", "/global/cms/admin/dorvatixImageVaultMigration", Paths.ToResource(GetType(), "ImageVaultMigration/Index")) {
             IsAvailable = _ => true,
             SortIndex = 100
         };
 
-        return new List<MenuItem> { migrationRootMenuItem, migrationSubMenuItem };
+        return new List<MenuItem> { browserMenuItem, migrationMenuItem };
     }
 }

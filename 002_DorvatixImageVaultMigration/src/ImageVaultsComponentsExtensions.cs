@@ -33,10 +33,10 @@ public static class ImageVaultsComponentsExtensions {
         vaultPickerScriptsTag.Attributes.Add("src", Paths.ToClientResource(typeof(ImageVaultsComponentsExtensions), $"{Dist}/vault-picker-web-component.js"));
         content.AppendHtml(vaultPickerScriptsTag);
 
-        var vaultPickerCssCssTag = new TagBuilder("link");
-        vaultPickerCssCssTag.Attributes.Add("rel", "stylesheet");
-        vaultPickerCssCssTag.Attributes.Add("href", Paths.ToClientResource(typeof(ImageVaultsComponentsExtensions), $"{Dist}/vault-picker-web-component.css"));
-        content.AppendHtml(vaultPickerCssCssTag);
+        var vaultPickerCssTag = new TagBuilder("link");
+        vaultPickerCssTag.Attributes.Add("rel", "stylesheet");
+        vaultPickerCssTag.Attributes.Add("href", Paths.ToClientResource(typeof(ImageVaultsComponentsExtensions), $"{Dist}/vault-picker-web-component.css"));
+        content.AppendHtml(vaultPickerCssTag);
 
         return HtmlStringWriter(content);
     }
@@ -45,9 +45,9 @@ public static class ImageVaultsComponentsExtensions {
     /// Writing the builder to a string encodes attribute values such as the resource URLs. Wrapping
     /// the result in HtmlString stops Razor from encoding it a second time.
     /// </summary>
-    private static HtmlString HtmlStringWriter(HtmlContentBuilder s) {
+    private static HtmlString HtmlStringWriter(HtmlContentBuilder content) {
         using var stringWriter = new StringWriter();
-        s.WriteTo(stringWriter, HtmlEncoder.Default);
+        content.WriteTo(stringWriter, HtmlEncoder.Default);
         return new HtmlString(stringWriter.ToString());
     }
 }

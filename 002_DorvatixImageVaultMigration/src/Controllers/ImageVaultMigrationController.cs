@@ -107,12 +107,12 @@ namespace Dorvatix.ImageVaultMigration.Controllers
         }
 
         [HttpPost]
-        public IActionResult CancelMigrationJob([FromBody] CancelMigrationJobDto migrationDto)
+        public IActionResult CancelMigrationJob([FromBody] CancelMigrationJobDto cancelMigrationJobDto)
         {
             // Abort only sets the Aborted flag on the shared result; the executor is then asked to
             // cancel the task tracked under the posted Id, whichever job that is.
             _migrationResult.Abort();
-            _taskExecutor.Cancel(migrationDto.Id);
+            _taskExecutor.Cancel(cancelMigrationJobDto.Id);
 
             return Ok();
         }
@@ -144,7 +144,7 @@ namespace Dorvatix.ImageVaultMigration.Controllers
 
             // A fresh Guid per run both registers the task with the executor and is returned to
             // the client, which posts it back to CancelMigrationJob.
-            var trackingtoken = new TrackingToken(Guid.NewGuid());
+            var trackingToken = new TrackingToken(Guid.NewGuid());
 
             // The task's argument is ignored; the lambda captures migrationDto, targetType and
             // pageLink, which is why all validation and parsing happens before Start. The
@@ -173,10 +173,10 @@ namespace Dorvatix.ImageVaultMigration.Controllers
 
                     service.Migrate(settings);
                 }
-            }, trackingtoken);
+            }, trackingToken);
 
             // Stored so GetMigrationJobId can hand it out; starting another run overwrites it.
-            _migrationResult.JobId = trackingtoken;
+            _migrationResult.JobId = trackingToken;
             return Ok(_migrationResult.JobId.Id);
         }
 
@@ -205,8 +205,8 @@ namespace Dorvatix.ImageVaultMigration.Controllers
 
             // Uses the server's local time, and the yyyyMMdd_HHmmss pattern makes report names
             // sort in time order.
-            var isoTimestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
-            var fileName = $"migration-report_{isoTimestamp}.json";
+            var timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
+            var fileName = $"migration-report_{timestamp}.json";
 
             return File(stream, "application/json", fileName);
         }

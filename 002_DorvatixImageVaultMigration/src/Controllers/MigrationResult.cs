@@ -19,7 +19,7 @@ namespace Dorvatix.ImageVaultMigration.Controllers
 {
     public class MigrationResult
     {
-        public readonly object Lock = new object{};
+        public readonly object Lock = new object();
         public MigrationPhase MigrationPhase { get; set; }
         public int TotalItemsInCurrentMigrationPhase { get; set; }
         public int ProcessedImageVaultItemsCount { get; set; }

@@ -2,7 +2,6 @@
  * HTTP endpoints that pass target type and folder parameters to MigrationServiceCms and return its
  * results as JSON or as status codes.
  */
-using Dorvatix.ImageVaultMigration.Controllers;
 using Microsoft.AspNetCore.Mvc;
 using System.Linq;
 

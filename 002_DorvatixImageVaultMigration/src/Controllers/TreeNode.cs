@@ -1,7 +1,6 @@
 /*
  * One node of the folder tree returned as JSON; nodes nest through Children.
  */
-using Dorvatix.ImageVaultMigration.Controllers;
 using System.Collections.Generic;
 using System.Text.Encodings.Web;
 using System.Text.Json.Serialization;
