@@ -249,10 +249,10 @@ namespace Dorvatix.CmpMigration
         [HttpGet]
         public IActionResult ContentHasSubfolders(ContentReference contentLink)
         {
-            var contentFolder =
+            var subfolders =
                 _contentRepository.GetChildren<IContent>(contentLink).OfType<ContentFolder>();
 
-            return new JsonResult(contentFolder.Any());
+            return new JsonResult(subfolders.Any());
         }
 
         [HttpGet]
